@@ -1,0 +1,12 @@
+using System.Runtime.CompilerServices;
+
+namespace K9_Patrol;
+
+internal static class BuildVersion
+{
+    /// <summary>
+    /// Release version as a compile-time constant, so any assembly reading it bakes in the value at
+    /// build.
+    /// </summary>
+    internal const string Value = "1.1.1";
+}
