@@ -588,7 +588,8 @@ namespace K9_Patrol.Source.Controllers
                     Logger.Debug($"Body search REQUESTED by officer {Officer.GetInstanceID()} on {_pursuitTarget.PlayerCode}.");
                     AddSearchListeners();
                 }
-                else { ClearPursuit(false); return; }
+                // Our own search, once it ends, is concluded by HandleSearchComplete in Update.
+                else if (!_isSearchListenerActive) { ClearPursuit(false); return; }
             }
         }
 

@@ -1,5 +1,7 @@
 using System.Runtime.CompilerServices;
 
+[assembly: MelonLoader.MelonInfo(typeof(K9_Patrol.Source.Core), "K9 Patrol", K9_Patrol.BuildVersion.Value, "NormeTo")]
+
 namespace K9_Patrol;
 
 internal static class BuildVersion

@@ -125,7 +125,7 @@ namespace K9_Patrol.Source.Networking
                 // multiplier 0.5, weight 1 give 1.5 scent.
                 int units = qty * bulk;
 
-                float smell = K9ScentTable.SmellOf(pi.ID, product: true);
+                float smell = K9ScentTable.SmellOf(pi.ID, isProduct: true);
                 float mult  = K9ScentTable.PackagingMultiplier(packId);
                 float total = smell * units * mult * weight;
                 totals.Scent += total;
@@ -145,7 +145,7 @@ namespace K9_Patrol.Source.Networking
                 // A bare illegal item has no packaging, so it forces minimum stealth to 0.
                 totals.MinStealth = 0;
 
-                float smell2 = K9ScentTable.SmellOf(def.ID, product: false);
+                float smell2 = K9ScentTable.SmellOf(def.ID, isProduct: false);
                 // Non-product items skip the packaging multiplier and bulk; only quantity and
                 // container weight apply.
                 float total  = smell2 * qty * weight;

@@ -643,6 +643,13 @@ namespace K9_Patrol.Source.Networking
             return null;
         }
 
+        /// <summary>The player's centre point where the game gives one, else its position.</summary>
+        internal static Vector3 CenterOf(Player p)
+            => HasCenterMarker(p) ? p.CenterPointTransform.position : p.transform.position;
+
+        internal static bool HasCenterMarker(Player p)
+            => p != (UnityEngine.Object)null && p.CenterPointTransform != (UnityEngine.Object)null;
+
         /// <summary>Resolve a player by steam-id code.</summary>
         private static Player FindPlayer(string playerCode)
         {

@@ -13,7 +13,7 @@ using ScheduleOne.PlayerInventory;
 using ScheduleOne.Product;
 using ScheduleOne.Product.Packaging;
 using ScheduleOne.Core.Items.Framework;
-using K9_Patrol.Source.Core;
+using K9_Patrol.Source;
 
 namespace K9_Patrol.Source.Utils
 {

@@ -1,0 +1,273 @@
+// Stand-in for Unity's UnityEngine.Object, GameObject, Component, Transform, Behaviour, MonoBehaviour
+// and ScriptableObject: a plain object world with Unity's null semantics (a destroyed object equals
+// null), deferred Destroy, DontDestroyOnLoad, FindObjectOfType and Instantiate. Nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
+
+namespace UnityEngine
+{
+    [Flags]
+    public enum HideFlags
+    {
+        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
+        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+    }
+
+    public class Object
+    {
+        private static int _nextId;
+        internal int _id;
+        internal bool _destroyed;
+        private string _name = string.Empty;
+
+        public Object() { _id = Interlocked.Increment(ref _nextId); }
+
+        public virtual string name { get => _name; set => _name = value; }
+        public HideFlags hideFlags { get; set; }
+        public int GetInstanceID() => _id;
+
+        internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o._destroyed;
+        public static bool operator ==(Object a, Object b)
+        {
+            bool an = IsNull(a), bn = IsNull(b);
+            if (an || bn) return an && bn;
+            return ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !IsNull(o);
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
+        public override int GetHashCode() => _id;
+        public override string ToString() => name + " (" + GetType().Name + ")";
+
+        public static void Destroy(Object obj) => Engine.ScheduleDestroy(obj, 0f);
+        public static void Destroy(Object obj, float t) => Engine.ScheduleDestroy(obj, t);
+
+        public static void DontDestroyOnLoad(Object target)
+        {
+            if (target is Component c) target = c.gameObject;
+            if (target is GameObject go) go.transform.root.gameObject._dontDestroyOnLoad = true;
+        }
+
+        public static T FindObjectOfType<T>() where T : Object
+        {
+            foreach (Object o in Engine.LiveObjects(typeof(T))) return (T)o;
+            return null;
+        }
+
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            var list = new List<T>();
+            foreach (Object o in Engine.LiveObjects(typeof(T))) list.Add((T)o);
+            return list.ToArray();
+        }
+
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
+            if (source == null) throw new ArgumentException("Instantiate: the original is null or not a scene object.");
+            GameObject copy = source.CloneTree(null);
+            copy.name = source.name + "(Clone)";
+            copy.transform.position = position;
+            copy.transform.rotation = rotation;
+            if (original is GameObject) return copy as T;
+            return copy.GetComponent<T>();
+        }
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> _components = new List<Component>();
+        internal bool _dontDestroyOnLoad;
+        internal readonly bool _isAsset;
+        private bool _active = true;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name) : this(name, false) { }
+
+        internal GameObject(string name, bool isAsset)
+        {
+            this.name = name;
+            _isAsset = isAsset;
+            var t = new Transform();
+            t._go = this;
+            _components.Add(t);
+            if (!isAsset) Engine.Register(this);
+        }
+
+        public Transform transform => (Transform)_components[0];
+        public int layer { get; set; }
+        public GameObject gameObject => this;
+        public bool activeSelf => _active;
+        public void SetActive(bool value) => _active = value;
+        public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type type)
+        {
+            var c = (Component)Activator.CreateInstance(type, true);
+            c._go = this;
+            _components.Add(c);
+            if (!_isAsset) Engine.Call(c, "Awake");
+            return c;
+        }
+
+        public T GetComponent<T>()
+        {
+            foreach (Component c in _components) if (!c._destroyed && c is T t) return t;
+            return default;
+        }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            T[] all = GetComponentsInChildren<T>(includeInactive);
+            return all.Length > 0 ? all[0] : default;
+        }
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var list = new List<T>();
+            Collect(list, includeInactive);
+            return list.ToArray();
+        }
+
+        private void Collect<T>(List<T> into, bool includeInactive)
+        {
+            if (_destroyed || (!includeInactive && !_active)) return;
+            foreach (Component c in _components) if (!c._destroyed && c is T t) into.Add(t);
+            foreach (Transform child in transform._children) child.gameObject.Collect(into, includeInactive);
+        }
+
+        internal GameObject CloneTree(Transform parent)
+        {
+            var copy = new GameObject(name, false) { layer = layer, hideFlags = hideFlags };
+            copy._active = _active;
+            Transform src = transform, dst = copy.transform;
+            if (parent != null) dst.SetParent(parent, false);
+            dst.localPosition = src.localPosition;
+            dst.localRotation = src.localRotation;
+            dst.localScale = src.localScale;
+            for (int i = 1; i < _components.Count; i++)
+            {
+                Component c = _components[i];
+                if (c._destroyed) continue;
+                Component clone = c.CloneFor(copy);
+                copy._components.Add(clone);
+            }
+            foreach (Transform child in src._children) child.gameObject.CloneTree(dst);
+            return copy;
+        }
+    }
+
+    public class Component : Object
+    {
+        internal GameObject _go;
+        public GameObject gameObject => _go;
+        public Transform transform => _go?.transform;
+        public override string name { get => _go?.name; set { if (_go != null) _go.name = value; } }
+        public string tag { get; set; } = "Untagged";
+
+        public T GetComponent<T>() => _go.GetComponent<T>();
+        public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
+
+        /// <summary>Copies this component onto a cloned GameObject (Instantiate).</summary>
+        internal virtual Component CloneFor(GameObject go)
+        {
+            var c = (Component)MemberwiseClone();
+            c._go = go;
+            c._id = new Object()._id;
+            c._destroyed = false;
+            c.OnCloned();
+            return c;
+        }
+
+        internal virtual void OnCloned() { }
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled { get; set; } = true;
+        public bool isActiveAndEnabled => enabled && _go != null && _go.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool _started;
+    }
+
+    public sealed class Transform : Component
+    {
+        internal Transform _parent;
+        internal readonly List<Transform> _children = new List<Transform>();
+        public Vector3 localPosition { get; set; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Vector3 localScale { get; set; } = Vector3.one;
+
+        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform root => _parent == null ? this : _parent.root;
+        public int childCount => _children.Count;
+        public Transform GetChild(int index) => _children[index];
+
+        public void SetParent(Transform newParent) => SetParent(newParent, true);
+
+        public void SetParent(Transform newParent, bool worldPositionStays)
+        {
+            Vector3 pos = position;
+            Quaternion rot = rotation;
+            _parent?._children.Remove(this);
+            _parent = newParent;
+            newParent?._children.Add(this);
+            if (worldPositionStays) { position = pos; rotation = rot; }
+        }
+
+        public Vector3 lossyScale
+        {
+            get
+            {
+                Vector3 s = localScale;
+                return _parent == null ? s : Vector3.Scale(_parent.lossyScale, s);
+            }
+        }
+
+        public Vector3 position
+        {
+            get => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
+            set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => _parent == null ? localRotation : _parent.rotation * localRotation;
+            set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
+        }
+
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+
+        public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
+
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            Vector3 local = Quaternion.Inverse(rotation) * (p - position);
+            Vector3 s = lossyScale;
+            return new Vector3(local.x / s.x, local.y / s.y, local.z / s.z);
+        }
+
+        public Transform Find(string childName)
+        {
+            foreach (Transform c in _children) if (c.name == childName) return c;
+            return null;
+        }
+    }
+}
