@@ -44,13 +44,17 @@ namespace GameHost
             SteamAPI.LobbyFolder = lobby == null ? null : Path.GetFullPath(lobby);
             SteamAPI.Init();
 
+            // The game's network manager lives for the whole session: the host (or a lone player) is the server.
+            var network = new GameObject("NetworkManager");
+            network.AddComponent<FishNet.Managing.NetworkManager>().IsServer = lobby == null || role == "host";
+            UnityEngine.Object.DontDestroyOnLoad(network);
+
             // The loader's part: load and initialise the mods.
             if (withMod) MelonHost.LoadMods();
 
-            bool isServer = lobby == null || role == "host";
             if (lobby != null && !EnterLobby(role)) { Console.Error.WriteLine("Could not enter the lobby at " + lobby); return 3; }
 
-            var world = new World(isServer);
+            var world = new World();
             MelonHost.SceneWasInitialized(1, "Main");
 
             var clock = Stopwatch.StartNew();

@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FishNet.Managing;
 using FishNet.Object;
 using ScheduleOne;
 using ScheduleOne.Combat;
@@ -30,28 +29,33 @@ namespace GameHost
 {
     public sealed class World
     {
+        /// <summary>Seconds after the world is built that officer A starts the foot patrol.</summary>
         public const float PatrolStartsAt = 3f;
         private static readonly Vector3 HostSpot = new Vector3(-8f, 0f, 6f);
         private static readonly Vector3[] MemberSpots = { new Vector3(14f, 0f, 16f), new Vector3(-6f, 0f, -4f), new Vector3(24f, 0f, 6f) };
 
-        private readonly PoliceStation _station;
-        private readonly PoliceOfficer _officerA;
         private readonly Dictionary<string, ItemDefinition> _items = new Dictionary<string, ItemDefinition>();
         private readonly Dictionary<ulong, Player> _players = new Dictionary<ulong, Player>();
+        private readonly float _patrolAt;
         private bool _patrolStarted;
 
-        public World(bool isServer)
+        public PoliceStation Station { get; }
+        public PoliceOfficer OfficerA { get; }
+        public PoliceOfficer OfficerB { get; }
+        public IReadOnlyDictionary<string, ItemDefinition> Items => _items;
+
+        public World()
         {
-            new GameObject("NetworkManager").AddComponent<NetworkManager>().IsServer = isServer;
             BuildRegistry();
             var combat = new GameObject("CombatManager").AddComponent<CombatManager>();
             combat.MeleeLayerMask = LayerMask.GetMask("Default", "NPC", "NPCTrigger", "Player");
             combat.RangedWeaponLayerMask = LayerMask.GetMask("Default", "NPC", "NPCTrigger", "Player", "Building");
 
-            _station = new GameObject("Police Station").AddComponent<PoliceStation>();
-            _station.BuildingName = "Police Station";
-            _officerA = MakeOfficer("Officer A", 101, new Guid("0a11ce00-0000-4000-8000-00000000000a"));
-            MakeOfficer("Officer B", 102, new Guid("0b0b0000-0000-4000-8000-00000000000b"));
+            Station = new GameObject("Police Station").AddComponent<PoliceStation>();
+            Station.BuildingName = "Police Station";
+            _patrolAt = Time.time + PatrolStartsAt;
+            OfficerA = MakeOfficer("Officer A", 101, new Guid("0a11ce00-0000-4000-8000-00000000000a"));
+            OfficerB = MakeOfficer("Officer B", 102, new Guid("0b0b0000-0000-4000-8000-00000000000b"));
 
             var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Building") };
             wall.transform.position = new Vector3(9f, 1.5f, 15.5f);
@@ -75,12 +79,10 @@ namespace GameHost
         /// <summary>Runs before each frame: starts the patrol on time and keeps a player for each lobby member.</summary>
         public void Tick()
         {
-            if (!_patrolStarted && Time.time >= PatrolStartsAt)
+            if (!_patrolStarted && Time.time >= _patrolAt)
             {
                 _patrolStarted = true;
-                var route = new FootPatrolRoute { Station = _station };
-                route.Waypoints.AddRange(new[] { new Vector3(0f, 0f, 12f), new Vector3(18f, 0f, 12f), new Vector3(18f, 0f, 0f), Vector3.zero });
-                _officerA.FootPatrolBehaviour.Begin(route);
+                OfficerA.FootPatrolBehaviour.Begin(Route());
             }
             if (!SteamMatchmaking.InLobby) return;
             ulong owner = SteamMatchmaking.GetLobbyOwner().m_SteamID;
@@ -89,6 +91,14 @@ namespace GameHost
                 if (!_players.ContainsKey(id)) MakePlayer(id, id != owner);
             foreach (ulong id in _players.Keys.ToList())
                 if (!members.Contains(id) && id != SteamAPI.UserId) { UnityEngine.Object.Destroy(_players[id].gameObject); _players.Remove(id); }
+        }
+
+        /// <summary>The foot patrol: a 60 m loop out of the station, past the players and back in.</summary>
+        public FootPatrolRoute Route()
+        {
+            var route = new FootPatrolRoute { Station = Station };
+            route.Waypoints.AddRange(new[] { new Vector3(0f, 0f, 12f), new Vector3(18f, 0f, 12f), new Vector3(18f, 0f, 0f), Vector3.zero });
+            return route;
         }
 
         /// <summary>The local player punches the nearest damageable thing within reach.</summary>
@@ -155,7 +165,7 @@ namespace GameHost
             o.Responses = go.AddComponent<NPCResponses>();
             o.BodySearchBehaviour = go.AddComponent<BodySearchBehaviour>();
             o.FootPatrolBehaviour = go.AddComponent<FootPatrolBehaviour>();
-            o.EnterBuilding(_station);
+            o.EnterBuilding(Station);
             return o;
         }
 

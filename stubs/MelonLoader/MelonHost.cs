@@ -54,9 +54,15 @@ namespace MelonLoader
             melon.Info = info;
             melon.MelonAssembly = new MelonAssembly(asm);
             melon.HarmonyInstance = new HarmonyLib.Harmony(asm.FullName);
+            return Register(melon);
+        }
+
+        /// <summary>Registers a melon the loader made earlier (a restart of the same process) and initialises it.</summary>
+        public static MelonBase Register(MelonBase melon)
+        {
             melon.Registered = true;
             Melons.Add(melon);
-            MelonLogger.Msg($"Melon registered: {info.Name} v{info.Version} by {info.Author}");
+            MelonLogger.Msg($"Melon registered: {melon.Info.Name} v{melon.Info.Version} by {melon.Info.Author}");
             if (Melons.Count == 1) UnityEngine.Engine.OnFrame += Update;
             Each(m => m.OnInitializeMelon(), melon);
             return melon;
