@@ -45,6 +45,7 @@ namespace UnityEngine.AI
         {
             get
             {
+                if (!isOnNavMesh) return float.PositiveInfinity;
                 if (!hasPath) return 0f;
                 Vector3 d = _destination - transform.position; d.y = 0f;
                 return d.magnitude;

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -108,8 +107,16 @@ namespace K9_Patrol.Tests
             SetStatics(typeof(K9NetSync), ("_wired", false), ("_nextRetryAt", 0f), ("_wasInLobby", false), ("_hostKeysPublished", false),
                 ("_lastScentPayload", string.Empty), ("_nextSnapshotAt", 0f), ("_nextScentCheckAt", 0f), ("_nextBeaconCheckAt", 0f),
                 ("_lobbySettledAt", 0f), ("_beaconFaultReported", false));
+            ClearAudioCache();
+        }
+
+        internal static void ClearAudioCache()
+        {
             foreach (string name in new[] { "_clips", "_loading", "_failed" })
-                ((IEnumerable)Static(typeof(K9Audio), name)).GetType().GetMethod("Clear").Invoke(Static(typeof(K9Audio), name), null);
+            {
+                object set = Static(typeof(K9Audio), name);
+                set.GetType().GetMethod("Clear").Invoke(set, null);
+            }
         }
 
         private static object Static(Type t, string name) =>
