@@ -119,6 +119,8 @@ namespace K9_Patrol.Tests
             }
         }
 
+        internal static T Static<T>(Type t, string name) => (T)Static(t, name);
+
         private static object Static(Type t, string name) =>
             t.GetField(name, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(null);
 
