@@ -67,16 +67,22 @@ namespace K9_Patrol.Tests
             return game;
         }
 
-        /// <summary>Runs frames of 1/30 s for the given game time, or until the condition holds.</summary>
-        internal bool Run(float seconds, Func<bool> until = null)
+        /// <summary>
+        /// Runs frames of 1/30 s for the given game time, or until the condition holds; with a speed, game time
+        /// runs at that multiple of real time (beside another process).
+        /// </summary>
+        internal bool Run(float seconds, Func<bool> until = null, float speed = 0f)
         {
-            float end = Time.time + seconds;
+            float start = Time.time, end = start + seconds;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
             while (Time.time < end)
             {
                 SteamAPI.RunCallbacks();
                 World?.Tick();
                 Engine.Step(1f / 30f);
                 if (until != null && until()) return true;
+                int wait = speed > 0f ? (int)((Time.time - start) / speed * 1000f - clock.ElapsedMilliseconds) : 0;
+                if (wait > 0) System.Threading.Thread.Sleep(wait);
             }
             return until == null;
         }
