@@ -90,7 +90,8 @@ namespace Steamworks
             Write(Path.Combine(_dir, "members", SteamAPI.UserId.ToString()), SteamAPI.UserName);
             string inbox = Path.Combine(_dir, "p2p", SteamAPI.UserId.ToString());
             if (Directory.Exists(inbox)) Directory.Delete(inbox, true);
-            _members = new HashSet<ulong>(GetMembers().Select(m => m.m_SteamID));
+            // A new lobby has only its owner: whoever joins next is seen joining.
+            _members = created ? new HashSet<ulong> { SteamAPI.UserId } : new HashSet<ulong>(GetMembers().Select(m => m.m_SteamID));
             _data = ReadData();
             _pendingEnter = created;
             return true;
@@ -156,10 +157,10 @@ namespace Steamworks
             foreach (ulong id in _members) if (!now.Contains(id)) MemberLeft?.Invoke(new CSteamID(id));
             _members = now;
 
-            Dictionary<string, string> data = ReadData();
-            foreach (var kv in data)
-                if (!_data.TryGetValue(kv.Key, out string old) || old != kv.Value) { _data = data; LobbyDataChanged?.Invoke(kv.Key, kv.Value); }
+            Dictionary<string, string> data = ReadData(), before = _data;
             _data = data;
+            foreach (var kv in data)
+                if (!before.TryGetValue(kv.Key, out string old) || old != kv.Value) LobbyDataChanged?.Invoke(kv.Key, kv.Value);
         }
 
         private static Dictionary<string, string> ReadData()

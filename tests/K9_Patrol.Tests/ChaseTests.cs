@@ -21,6 +21,10 @@ namespace K9_Patrol.Tests
             Assert.Equal("theyhavedrugs", unit.K9DogNPC.GetComponent<AudioSource>().clip.name);
             Assert.Equal(1.5f * 1.25f, officer.Movement.SpeedController.MoveSpeed, 3);
             Assert.Contains("=> DETECTED", TestGame.Log);
+            game.Run(0.5f);
+            Animator anim = unit.K9DogNPC.GetComponent<Animator>();
+            Assert.True(anim.GetBool("isTracking") != anim.GetBool("alert"));
+            Assert.True(anim.GetLayerWeight(1) > 0f);
 
             Assert.True(game.Run(15f, () => officer.BodySearchBehaviour.Active));
             Assert.True(Vector3.Distance(officer.transform.position, Player.Local.transform.position) <= 1.25f + 1f);

@@ -47,5 +47,21 @@ namespace K9_Patrol.Tests
             Assert.DoesNotContain("Officer B", log);
             Assert.Contains("Weed = 1", File.ReadAllText(Path.Combine(dir, "UserData", "NormeTo-K9Patrol", "K9Scents.cfg")));
         }
+    
+
+        [Fact]
+        public void WithoutSteamNetworkLibTheModWarnsAndSinglePlayerRunsOn()
+        {
+            string dir = Example.GameDir("example-nolib", "DebugLogging = true");
+            Directory.CreateDirectory(Path.Combine(dir, "Mods"));
+            string built = Path.GetDirectoryName(typeof(ExampleTests).Assembly.Location);
+            File.Copy(Path.Combine(built, "K9_Patrol.dll"), Path.Combine(dir, "Mods", "K9_Patrol.dll"));
+            var p = Example.Start(dir, "--seconds", "20");
+            Assert.True(p.WaitForExit(60_000));
+            string log = Example.Log(dir);
+            Assert.Contains("K9 could not load SteamNetworkLib (FileNotFoundException", log);
+            Assert.Contains("K9 Patrol mod initialized.", log);
+            Assert.Contains("K9 unit created for officer Officer A", log);
+        }
     }
 }

@@ -21,10 +21,13 @@ namespace K9_Patrol.Tests
             if (Directory.Exists(lobby)) Directory.Delete(lobby, true);
             var host = Example.Start(hostDir, "--lobby", lobby, "--steam-id", HostId, "--name", "Host", "--role", "host",
                 "--seconds", "80", "--speed", "2", "--punch-at", "10");
+            var plain = Example.Start(Example.GameDir("mp-plain"), "--lobby", lobby, "--steam-id", "76561190000000003", "--name", "Plain",
+                "--role", "client", "--without-mod", "--seconds", "80", "--speed", "2");
             ulong before = SteamAPI.UserId;
             try
             {
                 SteamAPI.UserId = ulong.Parse(ClientId);
+                SteamAPI.UserName = "Client";
                 TestGame game = TestGame.Start("DebugLogging = true", isServer: false);
                 SteamAPI.LobbyFolder = lobby;
                 Assert.True(game.Run(60f, () => SteamMatchmaking.JoinLobby(), speed: 2f));
@@ -60,11 +63,14 @@ namespace K9_Patrol.Tests
                 Assert.Contains($"K9 contraband {ClientId} -> True", hostLog);
                 Assert.Contains("Body search REQUESTED by officer", hostLog);
                 Assert.Contains($"on {ClientId}.", hostLog);
+                Assert.Contains("K9 PATROL IS NOT RESPONDING ON 1 MACHINE(S) IN THIS LOBBY: Plain (76561190000000003)", hostLog);
             }
             finally
             {
                 SteamAPI.UserId = before;
+                SteamAPI.UserName = "Player";
                 if (!host.HasExited) host.Kill();
+                if (!plain.HasExited) plain.Kill();
             }
         }
 
