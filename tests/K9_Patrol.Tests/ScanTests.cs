@@ -56,10 +56,15 @@ namespace K9_Patrol.Tests
             Assert.Equal(36f + 2f, K9ContrabandRegistry.ScentOf(Player.Local), 3);
             Assert.Equal(0, TestGame.Private<byte>(ReportOf(Player.Local), "MinStealth"));
 
-            // Only a jar: its stealth is the minimum.
+            // Only a jar: its stealth is the minimum; loose product beside it counts as stealth 0.
             hotbar[0].ItemInstance = null;
             game.Run(0.6f);
             Assert.Equal((byte)2, TestGame.Private<byte>(ReportOf(Player.Local), "MinStealth"));
+            hotbar[0].ItemInstance = new ProductItemInstance { Definition = game.World.Items["meth"], Quantity = 1 };
+            game.Run(0.6f);
+            Assert.Equal(2f + 1f, K9ContrabandRegistry.ScentOf(Player.Local), 3);
+            Assert.Equal((byte)0, TestGame.Private<byte>(ReportOf(Player.Local), "MinStealth"));
+            hotbar[0].ItemInstance = null;
 
             // A bare illegal item forces stealth 0 and skips packaging; the backpack's row halves what it holds.
             hotbar[1].ItemInstance = null;
