@@ -7,7 +7,6 @@ namespace FishNet.Managing
     public class NetworkManager : MonoBehaviour
     {
         public bool IsServer { get; set; } = true;
-        public bool IsClient { get; set; } = true;
     }
 }
 
@@ -21,7 +20,6 @@ namespace FishNet.Object
     public class NetworkBehaviour : MonoBehaviour
     {
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
-        public bool IsServer => InstanceFinder.NetworkManager == null || InstanceFinder.NetworkManager.IsServer;
     }
 }
 

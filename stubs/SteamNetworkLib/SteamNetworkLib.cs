@@ -25,7 +25,6 @@ namespace SteamNetworkLib.Models
         public CSteamID SteamId { get; internal set; }
         public ulong SteamId64 => SteamId.m_SteamID;
         public string DisplayName { get; internal set; }
-        public bool IsOwner { get; internal set; }
         public bool IsLocalPlayer { get; internal set; }
     }
 }
@@ -193,7 +192,6 @@ namespace SteamNetworkLib
         {
             SteamId = id,
             DisplayName = SteamFriends.GetFriendPersonaName(id),
-            IsOwner = id == SteamMatchmaking.GetLobbyOwner(),
             IsLocalPlayer = id.m_SteamID == LocalPlayerId64,
         };
 

@@ -47,7 +47,6 @@ namespace Steamworks
 
     public static class SteamFriends
     {
-        public static string GetPersonaName() => SteamAPI.UserName;
         public static string GetFriendPersonaName(CSteamID id) => SteamMatchmaking.MemberName(id);
     }
 
@@ -123,8 +122,6 @@ namespace Steamworks
             return list;
         }
 
-        public static int GetNumLobbyMembers() => GetMembers().Count;
-        public static CSteamID GetLobbyMemberByIndex(int index) => GetMembers()[index];
         internal static string MemberName(CSteamID id) => _dir == null ? "" : Read(Path.Combine(_dir, "members", id.m_SteamID.ToString())) ?? "";
 
         public static string GetLobbyData(string key) => _dir == null ? "" : Read(Path.Combine(_dir, "data", Escape(key))) ?? "";

@@ -39,7 +39,6 @@ namespace UnityEngine.AI
         public bool pathPending => false;
         public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
         public bool isOnNavMesh => Mathf.Abs(transform.position.y) < 0.05f;
-        public Vector3 destination => _destination;
 
         public float remainingDistance
         {

@@ -59,7 +59,6 @@ namespace UnityEngine
         public float GetFloat(string name) => _floats.TryGetValue(StringToHash(name), out float v) ? v : 0f;
 
         public void SetTrigger(int id) => _triggers[id] = (_triggers.TryGetValue(id, out int n) ? n : 0) + 1;
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         /// <summary>Stand-in only: how often a trigger has been set.</summary>
         public int GetTriggerCount(string name) => _triggers.TryGetValue(StringToHash(name), out int n) ? n : 0;
 

@@ -53,8 +53,6 @@ namespace UnityEngine
             return asset as T;
         }
 
-        public void Unload(bool unloadAllLoadedObjects) => _entries.Clear();
-
         private static Texture2D Png(string name, byte[] d)
         {
             if (d.Length < 24 || d[1] != 'P' || d[2] != 'N' || d[3] != 'G') return null;

@@ -14,6 +14,5 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Application.Emit(message?.ToString(), LogType.Log);
-        public static void LogWarning(object message) => Application.Emit(message?.ToString(), LogType.Warning);
     }
 }

@@ -3,7 +3,6 @@
 // null), deferred Destroy, DontDestroyOnLoad, FindObjectOfType and Instantiate. Nothing is drawn.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Threading;
 
 namespace UnityEngine
@@ -76,10 +75,7 @@ namespace UnityEngine
         }
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-    }
+    public class ScriptableObject : Object { }
 
     public sealed class GameObject : Object
     {
@@ -103,9 +99,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)_components[0];
         public int layer { get; set; }
-        public GameObject gameObject => this;
-        public bool activeSelf => _active;
-        public void SetActive(bool value) => _active = value;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -174,7 +167,6 @@ namespace UnityEngine
         public GameObject gameObject => _go;
         public Transform transform => _go?.transform;
         public override string name { get => _go?.name; set { if (_go != null) _go.name = value; } }
-        public string tag { get; set; } = "Untagged";
 
         public T GetComponent<T>() => _go.GetComponent<T>();
         public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>();
@@ -197,7 +189,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && _go != null && _go.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -215,8 +206,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -251,9 +240,7 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
 
@@ -262,12 +249,6 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(rotation) * (p - position);
             Vector3 s = lossyScale;
             return new Vector3(local.x / s.x, local.y / s.y, local.z / s.z);
-        }
-
-        public Transform Find(string childName)
-        {
-            foreach (Transform c in _children) if (c.name == childName) return c;
-            return null;
         }
     }
 }
