@@ -61,7 +61,9 @@ namespace Steamworks
         private static string _dir;
         private static bool? _pendingEnter;
         private static bool _pendingLeft;
+        // What the last poll saw, as Steam keeps it between callbacks: the owner never changes here.
         private static HashSet<ulong> _members = new HashSet<ulong>();
+        private static CSteamID _owner;
         private static Dictionary<string, string> _data = new Dictionary<string, string>();
         private static DateTime _nextPoll;
 
@@ -90,7 +92,8 @@ namespace Steamworks
             string inbox = Path.Combine(_dir, "p2p", SteamAPI.UserId.ToString());
             if (Directory.Exists(inbox)) Directory.Delete(inbox, true);
             // A new lobby has only its owner: whoever joins next is seen joining.
-            _members = created ? new HashSet<ulong> { SteamAPI.UserId } : new HashSet<ulong>(GetMembers().Select(m => m.m_SteamID));
+            _members = created ? new HashSet<ulong> { SteamAPI.UserId } : ListMembers();
+            _owner = ulong.TryParse(Read(Path.Combine(_dir, "owner")), out ulong owner) ? new CSteamID(owner) : CSteamID.Nil;
             _data = ReadData();
             _pendingEnter = created;
             return true;
@@ -105,21 +108,19 @@ namespace Steamworks
             _pendingLeft = true;
         }
 
-        public static CSteamID GetLobbyOwner()
-        {
-            if (_dir == null) return CSteamID.Nil;
-            return ulong.TryParse(Read(Path.Combine(_dir, "owner")), out ulong id) ? new CSteamID(id) : CSteamID.Nil;
-        }
+        public static CSteamID GetLobbyOwner() => _dir == null ? CSteamID.Nil : _owner;
 
-        public static List<CSteamID> GetMembers()
+        public static List<CSteamID> GetMembers() =>
+            _dir == null ? new List<CSteamID>() : _members.OrderBy(id => id).Select(id => new CSteamID(id)).ToList();
+
+        private static HashSet<ulong> ListMembers()
         {
-            var list = new List<CSteamID>();
-            if (_dir == null) return list;
+            var set = new HashSet<ulong>();
             string dir = Path.Combine(_dir, "members");
-            if (!Directory.Exists(dir)) return list;
-            foreach (string f in Directory.GetFiles(dir).OrderBy(f => f, StringComparer.Ordinal))
-                if (ulong.TryParse(Path.GetFileName(f), out ulong id)) list.Add(new CSteamID(id));
-            return list;
+            if (Directory.Exists(dir))
+                foreach (string f in Directory.GetFiles(dir))
+                    if (ulong.TryParse(Path.GetFileName(f), out ulong id)) set.Add(id);
+            return set;
         }
 
         internal static string MemberName(CSteamID id) => _dir == null ? "" : Read(Path.Combine(_dir, "members", id.m_SteamID.ToString())) ?? "";
@@ -149,10 +150,10 @@ namespace Steamworks
             if (_dir == null || DateTime.UtcNow < _nextPoll) return;
             _nextPoll = DateTime.UtcNow.AddMilliseconds(50);
 
-            var now = new HashSet<ulong>(GetMembers().Select(m => m.m_SteamID));
-            foreach (ulong id in now) if (!_members.Contains(id)) MemberJoined?.Invoke(new CSteamID(id));
-            foreach (ulong id in _members) if (!now.Contains(id)) MemberLeft?.Invoke(new CSteamID(id));
-            _members = now;
+            HashSet<ulong> was = _members;
+            _members = ListMembers();
+            foreach (ulong id in _members) if (!was.Contains(id)) MemberJoined?.Invoke(new CSteamID(id));
+            foreach (ulong id in was) if (!_members.Contains(id)) MemberLeft?.Invoke(new CSteamID(id));
 
             Dictionary<string, string> data = ReadData(), before = _data;
             _data = data;
