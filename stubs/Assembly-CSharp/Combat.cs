@@ -6,7 +6,7 @@ using ScheduleOne.PlayerScripts;
 
 namespace ScheduleOne.Combat
 {
-    public enum EImpactType { Punch = 0, BluntMetal = 1, SharpMetal = 2, Bullet = 3, PhysicsProp = 4 }
+    public enum EImpactType { Punch = 0 }
 
     public class Impact
     {
@@ -31,14 +31,10 @@ namespace ScheduleOne.Combat
     public class PhysicsDamageable : MonoBehaviour
     {
         public float ForceMultiplier = 1f;
-        public Impact LastImpact;
         public Rigidbody Rb => GetComponent<Rigidbody>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void ReceiveImpact(Impact impact)
-        {
-            LastImpact = impact;
-        }
+        public virtual void ReceiveImpact(Impact impact) { }
     }
 
     public class CombatManager : MonoBehaviour

@@ -1,19 +1,20 @@
 // Stand-in for the game's item framework: definitions with a legal status and a category, products with
-// drug types, packaging with a stealth level, item instances and slots, storage, and the item Registry.
+// drug types, packaging with a stealth level, item instances and slots, storage, the item Registry, and
+// the game's Singleton, PlayerSingleton and NetworkSingleton.
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace ScheduleOne.Core.Items.Framework
 {
-    public enum ELegalStatus { Legal = 0, ControlledSubstance = 1, LowSeverityDrug = 2, ModerateSeverityDrug = 3, HighSeverityDrug = 4 }
-    public enum EItemCategory { Product, Packaging, Growing, Tools, Furniture, Lighting, Cash, Consumable, Equipment, Ingredient, Decoration, Clothing }
+    public enum ELegalStatus { Legal = 0, ControlledSubstance = 1 }
+    public enum EItemCategory { Product, Packaging, Growing, Consumable }
 }
 
 namespace ScheduleOne.ItemFramework
 {
     using ScheduleOne.Core.Items.Framework;
 
-    public class ItemDefinition : ScriptableObject
+    public class ItemDefinition : Object
     {
         public string ID;
         public ELegalStatus legalStatus;
@@ -53,7 +54,7 @@ namespace ScheduleOne.Product
 
 namespace ScheduleOne.Product.Packaging
 {
-    public enum EStealthLevel { None = 0, Low = 1, Medium = 2, High = 3 }
+    public enum EStealthLevel { None = 0, Low = 1, Medium = 2 }
 
     public class PackagingDefinition : ScheduleOne.ItemFramework.ItemDefinition
     {

@@ -28,11 +28,8 @@ namespace ScheduleOne.NPCs.Responses
 {
     public class NPCResponses : MonoBehaviour
     {
-        public ScheduleOne.Combat.Impact LastImpact;
-
         public virtual void ImpactReceived(ScheduleOne.Combat.Impact impact)
         {
-            LastImpact = impact;
             Debug.Log($"{name} received a {impact.ImpactType} impact ({impact.ImpactDamage:0.#} damage).");
         }
     }
@@ -52,11 +49,10 @@ namespace ScheduleOne.NPCs
 
     public class SpeedControl
     {
-        public enum EType { Multiplier = 0, Absolute = 1 }
+        public enum EType { Absolute = 1 }
         public string id;
         public float speed;
         public int priority;
-        public EType type;
     }
 
     public class NPCSpeedController
@@ -71,15 +67,14 @@ namespace ScheduleOne.NPCs
             {
                 SpeedControl top = null;
                 foreach (SpeedControl c in _controls) if (top == null || c.priority > top.priority) top = c;
-                if (top == null) return DefaultSpeed;
-                return top.type == SpeedControl.EType.Absolute ? top.speed : DefaultSpeed * top.speed;
+                return top == null ? DefaultSpeed : top.speed;
             }
         }
 
         public void AddSpeedControl(string id, float speed, int priority, SpeedControl.EType type)
         {
             _controls.RemoveAll(c => c.id == id);
-            _controls.Add(new SpeedControl { id = id, speed = speed, priority = priority, type = type });
+            _controls.Add(new SpeedControl { id = id, speed = speed, priority = priority });
             Debug.Log($"{OwnerName} speed control '{id}' added: {type} {speed:0.##} (priority {priority}), moving at {MoveSpeed:0.##} m/s.");
         }
 

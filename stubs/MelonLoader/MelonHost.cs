@@ -15,18 +15,15 @@ namespace MelonLoader
         private static bool _resolverInstalled;
 
         /// <summary>Sets the game folder (UserData, logs) and starts a fresh Latest.log.</summary>
-        public static void SetGameDirectory(string gameDir, bool freshLog = true)
+        public static void SetGameDirectory(string gameDir)
         {
             MelonEnvironment.GameRootDirectory = Path.GetFullPath(gameDir);
             Directory.CreateDirectory(MelonEnvironment.GameRootDirectory);
             string log = Path.Combine(MelonEnvironment.GameRootDirectory, "MelonLoader", "Latest.log");
-            if (freshLog && File.Exists(log)) File.Delete(log);
+            if (File.Exists(log)) File.Delete(log);
             if (_gameLogHooked) return;
             _gameLogHooked = true;
-            UnityEngine.Application.logMessageReceived += (msg, _, type) =>
-            {
-                if (type == UnityEngine.LogType.Warning) MelonLogger.Warning("[Game] " + msg); else MelonLogger.Msg("[Game] " + msg);
-            };
+            UnityEngine.Application.logMessageReceived += (msg, _, _) => MelonLogger.Msg("[Game] " + msg);
         }
 
         private static bool _gameLogHooked;

@@ -12,7 +12,6 @@ namespace MelonLoader
     public abstract class MelonPreferences_Entry
     {
         public string Identifier { get; internal set; }
-        public string DisplayName { get; internal set; }
         public string Description { get; internal set; }
         internal abstract string Serialized { get; }
     }
@@ -20,16 +19,12 @@ namespace MelonLoader
     public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
-        public T DefaultValue { get; internal set; }
 
         internal override string Serialized => Value switch
         {
             bool b => b ? "true" : "false",
             float f => f.ToString("0.0###########", CultureInfo.InvariantCulture),
-            double d => d.ToString("0.0###########", CultureInfo.InvariantCulture),
-            string s => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"",
-            IFormattable x => x.ToString(null, CultureInfo.InvariantCulture),
-            _ => Value?.ToString() ?? "",
+            _ => Convert.ToString(Value, CultureInfo.InvariantCulture),
         };
     }
 
@@ -53,8 +48,7 @@ namespace MelonLoader
         {
             var e = new MelonPreferences_Entry<T>
             {
-                Identifier = identifier, DisplayName = display_name, Description = description,
-                DefaultValue = default_value, Value = default_value,
+                Identifier = identifier, Description = description, Value = default_value,
             };
             if (_fileValues.TryGetValue(identifier, out string raw) && TryParse(raw, out T v)) e.Value = v;
             Entries.RemoveAll(x => x.Identifier == identifier);
@@ -67,7 +61,6 @@ namespace MelonLoader
             value = default;
             try
             {
-                if (raw.Length >= 2 && raw[0] == '"' && raw[raw.Length - 1] == '"') raw = raw.Substring(1, raw.Length - 2);
                 value = (T)Convert.ChangeType(raw, typeof(T), CultureInfo.InvariantCulture);
                 return true;
             }

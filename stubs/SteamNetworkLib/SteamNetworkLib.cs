@@ -117,7 +117,7 @@ namespace SteamNetworkLib.Core
         }
 
         public int GetMaxPacketSize(EP2PSend sendType) =>
-            sendType == EP2PSend.k_EP2PSendUnreliable || sendType == EP2PSend.k_EP2PSendUnreliableNoDelay ? 1200 : 1024 * 1024;
+            sendType == EP2PSend.k_EP2PSendUnreliable ? 1200 : 1024 * 1024;
     }
 }
 

@@ -20,10 +20,9 @@ namespace Steamworks
         public override int GetHashCode() => m_SteamID.GetHashCode();
         public static bool operator ==(CSteamID a, CSteamID b) => a.m_SteamID == b.m_SteamID;
         public static bool operator !=(CSteamID a, CSteamID b) => !(a == b);
-        public override string ToString() => m_SteamID.ToString();
     }
 
-    public enum EP2PSend { k_EP2PSendUnreliable = 0, k_EP2PSendUnreliableNoDelay = 1, k_EP2PSendReliable = 2, k_EP2PSendReliableWithBuffering = 3 }
+    public enum EP2PSend { k_EP2PSendUnreliable = 0, k_EP2PSendReliable = 2 }
 
     public static class SteamAPI
     {
@@ -56,7 +55,6 @@ namespace Steamworks
         public static event Action LobbyLeft;
         public static event Action<string, string> LobbyDataChanged; // key, new value
         public static event Action<CSteamID> MemberJoined;
-        public static event Action<CSteamID> MemberLeft;
 
         private static string _dir;
         private static bool? _pendingEnter;
@@ -72,8 +70,9 @@ namespace Steamworks
         public static bool CreateLobby()
         {
             if (!SteamAPI.IsInitialized || string.IsNullOrEmpty(SteamAPI.LobbyFolder)) return false;
-            if (Directory.Exists(SteamAPI.LobbyFolder)) Directory.Delete(SteamAPI.LobbyFolder, true);
-            Directory.CreateDirectory(SteamAPI.LobbyFolder);
+            // A new lobby clears only what the stand-in keeps in the folder; other files there stay.
+            foreach (string sub in new[] { "data", "members", "memberdata", "p2p" })
+                if (Directory.Exists(Path.Combine(SteamAPI.LobbyFolder, sub))) Directory.Delete(Path.Combine(SteamAPI.LobbyFolder, sub), true);
             Write(Path.Combine(SteamAPI.LobbyFolder, "owner"), SteamAPI.UserId.ToString());
             return Enter(true);
         }
@@ -153,7 +152,6 @@ namespace Steamworks
             HashSet<ulong> was = _members;
             _members = ListMembers();
             foreach (ulong id in _members) if (!was.Contains(id)) MemberJoined?.Invoke(new CSteamID(id));
-            foreach (ulong id in was) if (!_members.Contains(id)) MemberLeft?.Invoke(new CSteamID(id));
 
             Dictionary<string, string> data = ReadData(), before = _data;
             _data = data;

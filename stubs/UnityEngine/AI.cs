@@ -2,13 +2,11 @@
 // straight to its destination with its speed and acceleration.
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
+    public enum NavMeshPathStatus { PathComplete = 0 }
 
     public struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
-        public bool hit;
     }
 
     public static class NavMesh
@@ -17,13 +15,12 @@ namespace UnityEngine.AI
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            float d = Mathf.Abs(sourcePosition.y);
-            hit = new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z), distance = d, hit = d <= maxDistance };
-            return hit.hit;
+            hit = new NavMeshHit { position = new Vector3(sourcePosition.x, 0f, sourcePosition.z) };
+            return Mathf.Abs(sourcePosition.y) <= maxDistance;
         }
     }
 
-    public class NavMeshAgent : Behaviour
+    public class NavMeshAgent : Component
     {
         private Vector3 _destination;
         private float _currentSpeed;

@@ -4,13 +4,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-
     public class AnimatorControllerParameter
     {
         public string name;
-        public AnimatorControllerParameterType type;
-        public int nameHash => Animator.StringToHash(name);
     }
 
     public class RuntimeAnimatorController : Object
@@ -19,7 +15,7 @@ namespace UnityEngine
         internal readonly List<string> Layers = new List<string>();
     }
 
-    public class Animator : Behaviour
+    public class Animator : Component
     {
         private Dictionary<int, float> _floats = new Dictionary<int, float>();
         private Dictionary<int, bool> _bools = new Dictionary<int, bool>();
@@ -46,15 +42,13 @@ namespace UnityEngine
         public float GetLayerWeight(int index) => _layerWeights.TryGetValue(index, out float w) ? w : (index == 0 ? 1f : 0f);
 
         public void SetBool(int id, bool value) => _bools[id] = value;
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public bool GetBool(string name) => _bools.TryGetValue(StringToHash(name), out bool v) && v;
 
         public void SetFloat(int id, float value) => _floats[id] = value;
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(string name, float value, float dampTime, float deltaTime)
         {
             float cur = GetFloat(name);
-            SetFloat(name, dampTime <= 0f ? value : cur + (value - cur) * Mathf.Clamp01(deltaTime / (dampTime + deltaTime)));
+            SetFloat(StringToHash(name), dampTime <= 0f ? value : cur + (value - cur) * Mathf.Clamp01(deltaTime / (dampTime + deltaTime)));
         }
         public float GetFloat(string name) => _floats.TryGetValue(StringToHash(name), out float v) ? v : 0f;
 

@@ -53,16 +53,12 @@ namespace UnityEngine
             return asset as T;
         }
 
-        private static Texture2D Png(string name, byte[] d)
-        {
-            if (d.Length < 24 || d[1] != 'P' || d[2] != 'N' || d[3] != 'G') return null;
-            int w = d[16] << 24 | d[17] << 16 | d[18] << 8 | d[19], h = d[20] << 24 | d[21] << 16 | d[22] << 8 | d[23];
-            return new Texture2D(w, h) { name = name };
-        }
+        private static Texture2D Png(string name, byte[] d) =>
+            d.Length < 4 || d[1] != 'P' || d[2] != 'N' || d[3] != 'G' ? null : new Texture2D { name = name };
 
         /// <summary>
         /// A prefab node: {"name", "animator": {"parameters": {name: type}, "layers": [..]},
-        /// "renderer": "skinned"|"mesh", "bounds": [cx,cy,cz,sx,sy,sz], "materials": n, "children": [..]}.
+        /// "renderer": "skinned", "bounds": [cx,cy,cz,sx,sy,sz], "materials": n, "children": [..]}.
         /// </summary>
         private static class Prefab
         {
@@ -74,17 +70,16 @@ namespace UnityEngine
                 {
                     var ctrl = new RuntimeAnimatorController { name = go.name + "Controller" };
                     foreach (JsonProperty p in an.GetProperty("parameters").EnumerateObject())
-                        ctrl.Parameters.Add(new AnimatorControllerParameter { name = p.Name, type = Enum.Parse<AnimatorControllerParameterType>(p.Value.GetString()) });
+                        ctrl.Parameters.Add(new AnimatorControllerParameter { name = p.Name });
                     foreach (JsonElement l in an.GetProperty("layers").EnumerateArray()) ctrl.Layers.Add(l.GetString());
                     go.AddComponent<Animator>().runtimeAnimatorController = ctrl;
                 }
-                if (node.TryGetProperty("renderer", out JsonElement kind))
+                if (node.TryGetProperty("renderer", out _))
                 {
                     float[] b = node.GetProperty("bounds").EnumerateArray().Select(e => e.GetSingle()).ToArray();
                     var mesh = new Mesh { name = go.name, bounds = new Bounds(new Vector3(b[0], b[1], b[2]), new Vector3(b[3], b[4], b[5])) };
-                    Renderer r;
-                    if (kind.GetString() == "skinned") { var sk = go.AddComponent<SkinnedMeshRenderer>(); sk.sharedMesh = mesh; r = sk; }
-                    else { go.AddComponent<MeshFilter>().sharedMesh = mesh; r = go.AddComponent<MeshRenderer>(); }
+                    var r = go.AddComponent<SkinnedMeshRenderer>();
+                    r.sharedMesh = mesh;
                     int n = node.TryGetProperty("materials", out JsonElement m) ? m.GetInt32() : 1;
                     r.sharedMaterials = Enumerable.Range(0, n).Select(_ => new Material(Shader.Find("Universal Render Pipeline/Lit"))).ToArray();
                 }

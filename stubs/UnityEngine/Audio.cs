@@ -5,9 +5,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioDataLoadState { Unloaded = 0, Loaded = 2 }
+    public enum AudioRolloffMode { Logarithmic = 0 }
+    public enum AudioType { MPEG = 13 }
 
     public sealed class AudioClip : Object
     {
@@ -26,7 +26,7 @@ namespace UnityEngine
         }
     }
 
-    public class AudioSource : Behaviour
+    public class AudioSource : Component
     {
         private float _startedAt = -1f;
 

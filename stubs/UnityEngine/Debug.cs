@@ -2,7 +2,7 @@
 // its own log).
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Log = 3 }
 
     public static class Application
     {

@@ -12,15 +12,11 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
     }
 
     public class AsyncOperation
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
     }
 
     /// <summary>Stand-in only: the frame loop and the world's object table.</summary>
@@ -42,10 +38,10 @@ namespace UnityEngine
         {
             foreach (GameObject go in _objects.ToArray())
             {
-                if (go._destroyed || !go.activeInHierarchy) continue;
+                if (go._destroyed) continue;
                 if (type.IsInstanceOfType(go)) { yield return go; continue; }
                 foreach (Component c in go._components.ToArray())
-                    if (!c._destroyed && type.IsInstanceOfType(c) && (!(c is Behaviour b) || b.enabled)) yield return c;
+                    if (!c._destroyed && type.IsInstanceOfType(c)) yield return c;
             }
         }
 
@@ -63,11 +59,9 @@ namespace UnityEngine
         /// <summary>Advances the clock by dt seconds and runs one frame.</summary>
         public static void Step(float dt)
         {
-            Time.unscaledDeltaTime = dt;
             Time.unscaledTime += dt;
-            Time.deltaTime = dt * Time.timeScale;
-            Time.time += Time.deltaTime;
-            Time.frameCount++;
+            Time.deltaTime = dt;
+            Time.time += dt;
 
             OnFrame?.Invoke();
 
@@ -82,7 +76,7 @@ namespace UnityEngine
 
             foreach (Func<bool> p in _pending.ToArray()) if (p()) _pending.Remove(p);
             StepCoroutines();
-            RunDestroys(false);
+            RunDestroys();
         }
 
         private static void StepCoroutines()
@@ -97,11 +91,11 @@ namespace UnityEngine
             }
         }
 
-        private static void RunDestroys(bool all)
+        private static void RunDestroys()
         {
             foreach (var d in _destroys.ToArray())
             {
-                if (!all && d.at > Time.time) continue;
+                if (d.at > Time.time) continue;
                 _destroys.Remove(d);
                 DestroyNow(d.obj);
             }
@@ -132,14 +126,14 @@ namespace UnityEngine
         public static void LoadScene()
         {
             foreach (GameObject go in _objects.ToArray())
-                if (go.transform.parent == null && !go._dontDestroyOnLoad) DestroyNow(go);
+                if (go.transform._parent == null && !go._dontDestroyOnLoad) DestroyNow(go);
             _objects.RemoveAll(g => g._destroyed);
         }
 
         /// <summary>Clears the whole world (tests). The clock keeps running forward.</summary>
         public static void Reset()
         {
-            foreach (GameObject go in _objects.ToArray()) if (go.transform.parent == null) DestroyNow(go);
+            foreach (GameObject go in _objects.ToArray()) if (go.transform._parent == null) DestroyNow(go);
             _objects.Clear();
             _destroys.Clear();
             _coroutines.Clear();

@@ -15,7 +15,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
+        public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, DataProcessingError = 4 }
 
         public string url { get; }
         public Result result { get; private set; } = Result.InProgress;

@@ -1,6 +1,6 @@
-// Stand-in for Unity's UnityEngine.Object, GameObject, Component, Transform, Behaviour, MonoBehaviour
-// and ScriptableObject: a plain object world with Unity's null semantics (a destroyed object equals
-// null), deferred Destroy, DontDestroyOnLoad, FindObjectOfType and Instantiate. Nothing is drawn.
+// Stand-in for Unity's UnityEngine.Object, GameObject, Component, Transform and MonoBehaviour: a plain
+// object world with Unity's null semantics (a destroyed object equals null), deferred Destroy,
+// DontDestroyOnLoad, FindObjectOfType and Instantiate. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -8,11 +8,7 @@ using System.Threading;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
+    public enum HideFlags { DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -38,7 +34,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
         public override int GetHashCode() => _id;
-        public override string ToString() => name + " (" + GetType().Name + ")";
 
         public static void Destroy(Object obj) => Engine.ScheduleDestroy(obj, 0f);
         public static void Destroy(Object obj, float t) => Engine.ScheduleDestroy(obj, t);
@@ -75,16 +70,12 @@ namespace UnityEngine
         }
     }
 
-    public class ScriptableObject : Object { }
-
     public sealed class GameObject : Object
     {
         internal readonly List<Component> _components = new List<Component>();
         internal bool _dontDestroyOnLoad;
         internal readonly bool _isAsset;
-        private bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
 
         internal GameObject(string name, bool isAsset)
@@ -99,13 +90,10 @@ namespace UnityEngine
 
         public Transform transform => (Transform)_components[0];
         public int layer { get; set; }
-        public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-
-        public Component AddComponent(Type type)
+        public T AddComponent<T>() where T : Component
         {
-            var c = (Component)Activator.CreateInstance(type, true);
+            var c = (T)Activator.CreateInstance(typeof(T), true);
             c._go = this;
             _components.Add(c);
             if (!_isAsset) Engine.Call(c, "Awake");
@@ -118,32 +106,30 @@ namespace UnityEngine
             return default;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
-        public T GetComponentInChildren<T>(bool includeInactive)
+        public T GetComponentInChildren<T>()
         {
-            T[] all = GetComponentsInChildren<T>(includeInactive);
+            T[] all = GetComponentsInChildren<T>(false);
             return all.Length > 0 ? all[0] : default;
         }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        /// <summary>Nothing here is ever inactive, so includeInactive changes nothing.</summary>
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
-            Collect(list, includeInactive);
+            Collect(list);
             return list.ToArray();
         }
 
-        private void Collect<T>(List<T> into, bool includeInactive)
+        private void Collect<T>(List<T> into)
         {
-            if (_destroyed || (!includeInactive && !_active)) return;
+            if (_destroyed) return;
             foreach (Component c in _components) if (!c._destroyed && c is T t) into.Add(t);
-            foreach (Transform child in transform._children) child.gameObject.Collect(into, includeInactive);
+            foreach (Transform child in transform._children) child.gameObject.Collect(into);
         }
 
         internal GameObject CloneTree(Transform parent)
         {
             var copy = new GameObject(name, false) { layer = layer, hideFlags = hideFlags };
-            copy._active = _active;
             Transform src = transform, dst = copy.transform;
             if (parent != null) dst.SetParent(parent, false);
             dst.localPosition = src.localPosition;
@@ -169,8 +155,7 @@ namespace UnityEngine
         public override string name { get => _go?.name; set { if (_go != null) _go.name = value; } }
 
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
 
         /// <summary>Copies this component onto a cloned GameObject (Instantiate).</summary>
         internal virtual Component CloneFor(GameObject go)
@@ -186,12 +171,7 @@ namespace UnityEngine
         internal virtual void OnCloned() { }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal bool _started;
     }
@@ -204,10 +184,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

@@ -2,24 +2,16 @@
 // the layers in the mask. Rigidbody only holds what is set on it.
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
-    public class Collider : Component
+    public class BoxCollider : Component
     {
-        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-    }
-
-    public class BoxCollider : Collider
-    {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
     }
 
-    public class Rigidbody : Component
-    {
-        public bool isKinematic { get; set; }
-    }
+    public class Rigidbody : Component { }
 
     public static class Physics
     {
@@ -28,7 +20,7 @@ namespace UnityEngine
             foreach (Object o in Engine.LiveObjects(typeof(BoxCollider)))
             {
                 var box = (BoxCollider)o;
-                if (!box.enabled || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
+                if ((layerMask & (1 << box.gameObject.layer)) == 0) continue;
                 if (box.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
                 Vector3 a = box.transform.InverseTransformPoint(start) - box.center;
                 Vector3 b = box.transform.InverseTransformPoint(end) - box.center;

@@ -21,30 +21,22 @@ namespace UnityEngine
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         private readonly HashSet<string> _keywords = new HashSet<string>();
 
-        public Shader shader { get; set; }
-        public Material(Shader shader) { this.shader = shader; name = shader?.name; }
+        private readonly Shader _shader;
+        public Material(Shader shader) { _shader = shader; name = shader?.name; }
 
-        public bool HasProperty(string property) => shader != null && shader.Properties.Contains(property);
+        public bool HasProperty(string property) => _shader != null && _shader.Properties.Contains(property);
         public void SetTexture(string property, Texture value) => _values[property] = value;
         public Texture GetTexture(string property) => _values.TryGetValue(property, out object v) ? v as Texture : null;
         public void SetColor(string property, Color value) => _values[property] = value;
         public Color GetColor(string property) => _values.TryGetValue(property, out object v) && v is Color c ? c : default;
         public void SetFloat(string property, float value) => _values[property] = value;
-        public float GetFloat(string property) => _values.TryGetValue(property, out object v) && v is float f ? f : 0f;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
-    public class Texture : Object
-    {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
-    }
+    public class Texture : Object { }
 
-    public class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-    }
+    public class Texture2D : Texture { }
 
     public sealed class Mesh : Object
     {
@@ -59,7 +51,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] _materials = new Material[0];
-        public bool enabled { get; set; } = true;
 
         public Material sharedMaterial
         {
@@ -73,8 +64,6 @@ namespace UnityEngine
             set => _materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
     }
-
-    public class MeshRenderer : Renderer { }
 
     public class SkinnedMeshRenderer : Renderer
     {

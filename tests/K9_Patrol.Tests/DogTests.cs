@@ -93,7 +93,8 @@ namespace K9_Patrol.Tests
         [Fact]
         public void AHitMakesTheDogYelpAndIsHandedToItsOfficer()
         {
-            TestGame game = TestGame.Start();
+            const string received = "[Game] Officer B received a Punch impact";
+            TestGame game = TestGame.Start("DebugLogging = true");
             K9NPC dog = K9DogFactory.Build(game.World.OfficerB, "TestDog");
             game.Run(0.5f);
 
@@ -103,13 +104,12 @@ namespace K9_Patrol.Tests
             AudioSource voice = dog.GetComponent<AudioSource>();
             Assert.True(voice.isPlaying);
             Assert.Equal("ow", voice.clip.name);
-            Assert.Same(impact, game.World.OfficerB.Responses.LastImpact);
+            Assert.Equal(1, TestGame.Count(received));
 
-            // Another damageable is left alone by the postfix.
-            var crate = new GameObject("Crate").AddComponent<PhysicsDamageable>();
-            game.World.OfficerB.Responses.LastImpact = null;
-            crate.ReceiveImpact(impact);
-            Assert.Null(game.World.OfficerB.Responses.LastImpact);
+            // Another damageable is left alone by the postfix: no yelp, nothing for the officer, no error.
+            new GameObject("Crate").AddComponent<PhysicsDamageable>().ReceiveImpact(impact);
+            Assert.Equal(1, TestGame.Count(received));
+            Assert.DoesNotContain("K9DogHit postfix threw", TestGame.Log);
         }
 
         [Fact]

@@ -49,10 +49,10 @@ namespace K9_Patrol.Tests
 
             K9NPC dog = K9DogFactory.Build(game.World.OfficerA, "TestDog");
 
-            Renderer body = System.Array.Find(dog.GetComponentsInChildren<Renderer>(), r => r.name == "Body");
+            Renderer body = System.Array.Find(dog.GetComponentsInChildren<Renderer>(true), r => r.name == "Body");
             Assert.Equal("3d stylized animated dogs kit - basecolor_custom", body.sharedMaterial.GetTexture("_BaseMap").name);
             Assert.True(body.sharedMaterial.IsKeywordEnabled("_NORMALMAP"));
-            Material[] harness = System.Array.Find(dog.GetComponentsInChildren<Renderer>(), r => r.name == "K9Harness").sharedMaterials;
+            Material[] harness = System.Array.Find(dog.GetComponentsInChildren<Renderer>(true), r => r.name == "K9Harness").sharedMaterials;
             Assert.Equal(0.10f, harness[0].GetColor("_BaseColor").r, 3);
             Assert.Equal(0.90f, harness[1].GetColor("_BaseColor").r, 3);
             Assert.DoesNotContain("K9NPC: Animator", TestGame.Log);

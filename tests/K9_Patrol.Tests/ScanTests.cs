@@ -44,7 +44,7 @@ namespace K9_Patrol.Tests
             TestGame game = TestGame.Start(scents: "# format = 4\n[containers]\nbackpack = 0.5\n");
             var hotbar = PlayerSingleton<PlayerInventory>.Instance.hotbarSlots;
             foreach (var slot in hotbar) slot.ItemInstance = null;
-            StorageEntity bag = Player.Local.GetComponentInChildren<StorageEntity>();
+            StorageEntity bag = Player.Local.gameObject.GetComponentInChildren<StorageEntity>();
             var jar = (PackagingDefinition)game.World.Items["jar"];
             var brick = (PackagingDefinition)game.World.Items["brick"];
 
