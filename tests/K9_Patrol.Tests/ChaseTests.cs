@@ -23,7 +23,8 @@ namespace K9_Patrol.Tests
             Assert.Contains("=> DETECTED", TestGame.Log);
             game.Run(0.5f);
             Animator anim = unit.K9DogNPC.GetComponent<Animator>();
-            Assert.True(anim.GetBool("isTracking") != anim.GetBool("alert"));
+            Assert.True(anim.GetBool("isTracking"));
+            Assert.False(anim.GetBool("alert"));
             Assert.True(anim.GetLayerWeight(1) > 0f);
 
             Assert.True(game.Run(15f, () => officer.BodySearchBehaviour.Active));
@@ -34,8 +35,11 @@ namespace K9_Patrol.Tests
             Assert.Contains("Search complete (outcome: ItemsFound).", TestGame.Log);
             Assert.Equal(1.5f, officer.Movement.SpeedController.MoveSpeed, 3);
 
-            // The cooldown is shared: another armed unit next to the same player leaves them alone.
-            K9UnitController second = Armed(game, game.World.OfficerB, Player.Local.transform.position + new Vector3(2f, 0f, 0f));
+            // The cooldown is shared: officer B's armed unit beside the same player leaves them alone.
+            PoliceOfficer b = game.World.OfficerB;
+            b.Movement.CanMove = false;
+            b.transform.position = Player.Local.transform.position + new Vector3(2f, 0f, 0f);
+            K9UnitController second = Armed(game, b, Player.Local.transform.position);
             game.Run(2f);
             Assert.Null(second._pursuitTarget);
             Assert.Null(unit._pursuitTarget);

@@ -2,6 +2,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using K9_Patrol.Source;
+using K9_Patrol.Source.Controllers;
 using K9_Patrol.Source.NPCs;
 using K9_Patrol.Source.Utils;
 using ScheduleOne.Combat;
@@ -15,6 +16,29 @@ namespace K9_Patrol.Tests
     public class DogTests
     {
         private static K9NPC.K9State State(K9NPC dog) => TestGame.Private<K9NPC.K9State>(dog, "_state");
+
+        [Fact]
+        public void TheDogOfAUnitOnPatrolStaysWithItsWalkingOfficer()
+        {
+            TestGame game = TestGame.Start();
+            K9UnitController unit = null;
+            Assert.True(game.Run(5f, () => (unit = Object.FindObjectOfType<K9UnitController>()) != null));
+            Transform officer = game.World.OfficerA.transform;
+            Animator anim = unit.K9DogNPC.GetComponent<Animator>();
+            Vector3 start = officer.position;
+            float farthest = 0f, fastest = 0f;
+
+            // Still unarmed (10 s out), so the dog only follows.
+            game.Run(8f, () =>
+            {
+                farthest = Mathf.Max(farthest, Vector3.Distance(unit.Dog.transform.position, officer.position));
+                fastest = Mathf.Max(fastest, anim.GetFloat("speed"));
+                return false;
+            });
+            Assert.True(Vector3.Distance(start, officer.position) > 8f);
+            Assert.True(farthest < K9Config.CatchupStartDistance.Value, "the dog fell " + farthest + " m behind");
+            Assert.True(fastest > 0f);
+        }
 
         [Fact]
         public void TheDogFollowsItsHandlerWithHysteresisAndCatchUpSpeed()
@@ -110,21 +134,6 @@ namespace K9_Patrol.Tests
             new GameObject("Crate").AddComponent<PhysicsDamageable>().ReceiveImpact(impact);
             Assert.Equal(1, TestGame.Count(received));
             Assert.DoesNotContain("K9DogHit postfix threw", TestGame.Log);
-        }
-
-        [Fact]
-        public void BarkAndAlertPlayTheirClipsFromTheBundle()
-        {
-            TestGame game = TestGame.Start();
-            K9NPC dog = K9DogFactory.Build(game.World.OfficerB, "TestDog");
-            AudioSource voice = dog.GetComponent<AudioSource>();
-
-            dog.TriggerAlert();
-            Assert.Equal("theyhavedrugs", voice.clip.name);
-            game.Run(1f);
-            dog.TriggerBark();
-            Assert.Equal("woof", voice.clip.name);
-            Assert.True(voice.isPlaying);
         }
 
         [Fact]

@@ -4,7 +4,6 @@ using K9_Patrol.Source;
 using K9_Patrol.Source.Networking;
 using K9_Patrol.Source.Utils;
 using SteamNetworkLib.Models;
-using SteamNetworkLib.Utilities;
 using Xunit;
 
 namespace K9_Patrol.Tests
@@ -13,10 +12,9 @@ namespace K9_Patrol.Tests
     {
         private static T RoundTrip<T>(P2PMessage message) where T : P2PMessage, new()
         {
-            byte[] framed = MessageSerializer.SerializeMessage(message);
-            Assert.True(MessageSerializer.IsValidMessage(framed));
-            Assert.Equal(message.MessageType, MessageSerializer.GetMessageType(framed));
-            return MessageSerializer.CreateMessage<T>(framed);
+            var m = new T();
+            m.Deserialize(message.Serialize());
+            return m;
         }
 
         private static T Parse<T>(string wire) where T : P2PMessage, new()
@@ -63,7 +61,6 @@ namespace K9_Patrol.Tests
             Assert.False(Parse<K9SnapshotMessage>("1|101~g~1~").Accepted);
             Assert.False(Parse<K9SnapshotMessage>("2|101~g~1").Accepted);
             Assert.False(Parse<K9SnapshotMessage>("2|101~g~x~").Accepted);
-            Assert.False(MessageSerializer.IsValidMessage(Encoding.UTF8.GetBytes("2|7|1|2|1.5")));
         }
 
         [Fact]

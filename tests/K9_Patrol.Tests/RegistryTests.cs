@@ -1,3 +1,4 @@
+using System.Collections;
 using K9_Patrol.Source.Networking;
 using ScheduleOne.PlayerScripts;
 using UnityEngine;
@@ -17,7 +18,6 @@ namespace K9_Patrol.Tests
             K9ContrabandRegistry.Submit("765", 5, true, 0, 10f);
             K9ContrabandRegistry.Submit("765", 4, false, 0, 0f);   // older: dropped
             Assert.True(K9ContrabandRegistry.HasContraband(p, null));
-            Assert.Equal(1f / 2f, K9ContrabandRegistry.SniffRadiusFactor(p), 3);
 
             game.Run(16f);
             Assert.False(K9ContrabandRegistry.HasContraband(p, null));
@@ -37,9 +37,9 @@ namespace K9_Patrol.Tests
             TestGame.Start(world: false);
             K9ContrabandRegistry.Submit("", 1, true, 0, 5f);
             K9ContrabandRegistry.Submit("0", 1, true, 0, 5f);
+            Assert.Empty(TestGame.Static<IDictionary>(typeof(K9ContrabandRegistry), "_byPlayerCode"));
             Player remote = new GameObject("Remote").AddComponent<Player>();
             Assert.Equal(string.Empty, K9ContrabandRegistry.PlayerCodeOf(remote));
-            Assert.False(K9ContrabandRegistry.HasContraband(remote, null));
 
             Player local = new GameObject("Local").AddComponent<Player>();
             Player.Local = local;

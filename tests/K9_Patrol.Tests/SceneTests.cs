@@ -18,11 +18,13 @@ namespace K9_Patrol.Tests
             Assert.True(game.Run(8f, () => TestGame.Static<IDictionary>(typeof(K9NetSync), "_serverState").Count == 1));
             Assert.True(K9ContrabandRegistry.HasContraband(Player.Local, null));
             Assert.True(K9SteamLink.Available);
+            K9Manager manager = Object.FindObjectOfType<K9Manager>();
 
             Engine.LoadScene();
             MelonHost.SceneWasInitialized(2, "Other");
 
             Assert.Single(Object.FindObjectsOfType<K9Manager>());
+            Assert.Same(manager, Object.FindObjectOfType<K9Manager>());
             Assert.Empty(TestGame.Static<IDictionary>(typeof(K9NetSync), "_serverState"));
             Assert.Empty(TestGame.Static<IDictionary>(typeof(K9ContrabandRegistry), "_byPlayerCode"));
             Assert.Equal(0u, TestGame.Static<uint>(typeof(K9ContrabandPublisher), "_seq"));

@@ -4,7 +4,10 @@ using System.Linq;
 using System.Reflection;
 using GameHost;
 using K9_Patrol.Source;
+using K9_Patrol.Source.Controllers;
+using K9_Patrol.Source.Managers;
 using K9_Patrol.Source.Networking;
+using K9_Patrol.Source.NPCs;
 using K9_Patrol.Source.Utils;
 using MelonLoader;
 using Steamworks;
@@ -42,7 +45,6 @@ namespace K9_Patrol.Tests
             SteamAPI.RunCallbacks();
             SteamAPI.Shutdown();
             SteamAPI.LobbyFolder = null;
-            Engine.Step(1.5f); // lets the mod's one-second lookups (network manager) expire
             ResetMod();
 
             if (!keepFiles && Directory.Exists(ModDir)) Directory.Delete(ModDir, true);
@@ -98,7 +100,10 @@ namespace K9_Patrol.Tests
 
         internal static int Count(string text) => Log.Split('\n').Count(l => l.Contains(text));
 
-        /// <summary>The mod keeps static state for the life of the process; a new "start" clears it.</summary>
+        /// <summary>
+        /// The mod keeps static state for the life of the process; a new "start" clears all of it but the Harmony
+        /// patch, which the process applies once.
+        /// </summary>
         private static void ResetMod()
         {
             K9SteamLink.Shutdown();
@@ -112,15 +117,26 @@ namespace K9_Patrol.Tests
             SetStatics(typeof(K9SteamLink), ("_triedInit", false), ("_failedRetries", 0), ("_escalated", false));
             SetStatics(typeof(K9NetSync), ("_wired", false), ("_nextRetryAt", 0f), ("_wasInLobby", false), ("_hostKeysPublished", false),
                 ("_lastScentPayload", string.Empty), ("_nextSnapshotAt", 0f), ("_nextScentCheckAt", 0f), ("_nextBeaconCheckAt", 0f),
-                ("_lobbySettledAt", 0f), ("_beaconFaultReported", false));
+                ("_lobbySettledAt", 0f), ("_beaconFaultReported", false), ("_pumpAnnounced", false));
+            SetStatics(typeof(Core), ("_pumpFaulted", false));
+            SetStatics(typeof(K9Net), ("_nm", null), ("_nextResolveAt", 0f));
+            SetStatics(typeof(K9UnitController), ("_visionBlockingMask", -1), ("_visionMaskWarned", false));
+            SetStatics(typeof(K9DogHit), ("_masksChecked", false));
+            SetStatics(typeof(K9DogFactory), ("_bundleMissWarned", false), ("_prefabMissWarned", false));
+            SetStatics(typeof(K9ScentTable), ("_formatUpgraded", false), ("_everDiscovered", false));
+            SetStatics(typeof(K9ContrabandPublisher), ("_containers", null), ("_containersFor", null), ("_containersFreshUntil", 0f));
+            Clear(typeof(K9UnitController), "_lastSearchAt", "_lastDetectionLog");
+            Clear(typeof(K9Manager), "PlayerCache", "_units");
             ClearAudioCache();
         }
 
-        internal static void ClearAudioCache()
+        internal static void ClearAudioCache() => Clear(typeof(K9Audio), "_clips", "_loading", "_failed");
+
+        private static void Clear(Type t, params string[] collections)
         {
-            foreach (string name in new[] { "_clips", "_loading", "_failed" })
+            foreach (string name in collections)
             {
-                object set = Static(typeof(K9Audio), name);
+                object set = Static(t, name);
                 set.GetType().GetMethod("Clear").Invoke(set, null);
             }
         }
