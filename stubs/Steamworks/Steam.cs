@@ -72,7 +72,10 @@ namespace Steamworks
             if (!SteamAPI.IsInitialized || string.IsNullOrEmpty(SteamAPI.LobbyFolder)) return false;
             // A new lobby clears only what the stand-in keeps in the folder; other files there stay.
             foreach (string sub in new[] { "data", "members", "memberdata", "p2p" })
-                if (Directory.Exists(Path.Combine(SteamAPI.LobbyFolder, sub))) Directory.Delete(Path.Combine(SteamAPI.LobbyFolder, sub), true);
+            {
+                string dir = Path.Combine(SteamAPI.LobbyFolder, sub);
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
             Write(Path.Combine(SteamAPI.LobbyFolder, "owner"), SteamAPI.UserId.ToString());
             return Enter(true);
         }

@@ -1,5 +1,5 @@
-// Stand-in for Unity's colliders and Physics.Linecast: a real segment test against the BoxColliders on
-// the layers in the mask. Rigidbody only holds what is set on it.
+// Stand-in for Unity's BoxCollider and Physics.Linecast: a real segment test against the BoxColliders on
+// the layers in the mask. Rigidbody is only a type to look up: nothing here adds one.
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { Ignore = 1 }

@@ -130,7 +130,7 @@ namespace K9_Patrol.Tests
             Assert.Equal("ow", voice.clip.name);
             Assert.Equal(1, TestGame.Count(received));
 
-            // Another damageable is left alone by the postfix: no yelp, nothing for the officer, no error.
+            // Another damageable is left alone by the postfix: nothing for the officer, no error.
             new GameObject("Crate").AddComponent<PhysicsDamageable>().ReceiveImpact(impact);
             Assert.Equal(1, TestGame.Count(received));
             Assert.DoesNotContain("K9DogHit postfix threw", TestGame.Log);
