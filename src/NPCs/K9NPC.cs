@@ -161,9 +161,9 @@ namespace K9_Patrol.Source.NPCs
             _desiredSpeed = K9DogTuning.BaseSpeed;
 
             // Entering Idle here also starts the idle timer and the first wag schedule.
-            // ChangeState ignores a same-state change, so this only runs when the dog is not
-            // already Idle.
+            // ChangeState ignores a same-state change, so a dog that starts Idle gets them here.
             ChangeState(K9State.Idle);
+            if (_idleSince < 0f) { _idleSince = UnityEngine.Time.time; ScheduleNextWag(); }
             EnsureAudioSource();
             ValidateAnimatorParameter();
             ScheduleNextAmbientBark();

@@ -159,11 +159,12 @@ namespace K9_Patrol.Source.Networking
 
             // State already in the table (a re-forward) keeps its state; a new id
             // is spawned into Following.
-            if (!_serverState.ContainsKey(id))
-                _serverState[id] = new UnitState(guid, K9NetState.Following, string.Empty);
+            if (!_serverState.TryGetValue(id, out UnitState unit))
+                _serverState[id] = unit = new UnitState(guid, K9NetState.Following, string.Empty);
 
-            // Broadcast even on a re-forward; clients' ClientSpawn ignores ids they already have.
-            K9SteamLink.BroadcastUnit((byte)K9UnitMessage.Op.Spawn, id, guid, (byte)K9NetState.Following, string.Empty);
+            // Broadcast even on a re-forward, with the state the table holds; clients' ClientSpawn
+            // ignores ids they already have.
+            K9SteamLink.BroadcastUnit((byte)K9UnitMessage.Op.Spawn, id, guid, (byte)unit.State, unit.TargetPlayerCode);
         }
 
         /// <summary>
