@@ -142,7 +142,7 @@ namespace K9_Patrol.Source.Networking
         /// </summary>
         public static void ServerSpawn(PoliceOfficer officer)
         {
-            if (!IsServer || officer == (UnityEngine.Object)null) return;
+            if (!IsServer || officer == null) return;
 
             int id = OfficerId(officer);
             // Zero is the "not settled" value from OfficerId; keying a unit on it would merge
@@ -172,12 +172,12 @@ namespace K9_Patrol.Source.Networking
         /// </summary>
         public static void ServerState(PoliceOfficer officer, K9NetState state, Player target)
         {
-            if (!IsServer || officer == (UnityEngine.Object)null) return;
+            if (!IsServer || officer == null) return;
             int id = OfficerId(officer);
             if (id == 0) return;
 
             string guid = OfficerGuid(officer);
-            string targetCode = target != (UnityEngine.Object)null ? K9ContrabandRegistry.PlayerCodeOf(target) : string.Empty;
+            string targetCode = target != null ? K9ContrabandRegistry.PlayerCodeOf(target) : string.Empty;
 
             // Snapshots already repeat state every SNAPSHOT_INTERVAL, so an unchanged state and
             // target sends nothing extra.
@@ -191,7 +191,7 @@ namespace K9_Patrol.Source.Networking
         /// <summary>HOST: a unit left the world - any cause. Idempotent if absent.</summary>
         public static void ServerDespawn(PoliceOfficer officer)
         {
-            if (!IsServer || officer == (UnityEngine.Object)null) return;
+            if (!IsServer || officer == null) return;
             int id = OfficerId(officer);
             if (id == 0) return;
 
@@ -208,7 +208,7 @@ namespace K9_Patrol.Source.Networking
         /// </summary>
         public static void ServerEnsureRegistered(PoliceOfficer officer)
         {
-            if (!IsServer || officer == (UnityEngine.Object)null) return;
+            if (!IsServer || officer == null) return;
             int id = OfficerId(officer);
             if (id == 0) return;
 
@@ -351,10 +351,10 @@ namespace K9_Patrol.Source.Networking
             if (IsServer) return;
             // An entry whose dog was destroyed by Unity fails the null check and is rebuilt, not
             // skipped.
-            if (_clientDogs.TryGetValue(officerId, out K9NPC existing) && existing != (UnityEngine.Object)null) return;
+            if (_clientDogs.TryGetValue(officerId, out K9NPC existing) && existing != null) return;
 
             PoliceOfficer officer = FindOfficer(officerId, officerGuid);
-            if (officer == (UnityEngine.Object)null)
+            if (officer == null)
             {
                 // The snapshot can arrive before the matching police unit has
                 // replicated here. Say so once per id, then go quiet: the retry
@@ -370,7 +370,7 @@ namespace K9_Patrol.Source.Networking
             K9NPC dog = K9DogFactory.Build(officer, $"K9_ClientDog_{officerId}");
             // If the factory fails nothing is stored, and the next snapshot or State message tries
             // again.
-            if (dog == (UnityEngine.Object)null) return;
+            if (dog == null) return;
             _clientDogs[officerId] = dog;
             Logger.Msg(string.Format("K9 client dog spawned for officer {0} ({1}).", officerId, officer.name));
         }
@@ -379,7 +379,7 @@ namespace K9_Patrol.Source.Networking
         private static void ClientApplyState(int officerId, byte state, string targetPlayerCode)
         {
             if (IsServer) return;
-            if (!_clientDogs.TryGetValue(officerId, out K9NPC dog) || dog == (UnityEngine.Object)null) return;
+            if (!_clientDogs.TryGetValue(officerId, out K9NPC dog) || dog == null) return;
 
             Player target = null;
             K9NetState s = (K9NetState)state;
@@ -393,12 +393,12 @@ namespace K9_Patrol.Source.Networking
             // Gaining a target is the alert transition. A client never runs the
             // host's detection code, so it is fired here - only on the transition,
             // so snapshot repeats do not restart it.
-            bool hadTarget = dog._pursuitTarget != (UnityEngine.Object)null;
+            bool hadTarget = dog._pursuitTarget != null;
             // The old target is read before it is overwritten, so the alert fires only on the
             // change from none to some.
             dog._pursuitTarget = target;
 
-            if (!hadTarget && target != (UnityEngine.Object)null)
+            if (!hadTarget && target != null)
             {
                 // Failures are swallowed so that one faulty dog does not stop the rest of a
                 // snapshot from applying.
@@ -410,7 +410,7 @@ namespace K9_Patrol.Source.Networking
         {
             if (_clientDogs.TryGetValue(officerId, out K9NPC dog))
             {
-                if (dog != (UnityEngine.Object)null && dog.gameObject != (UnityEngine.Object)null)
+                if (dog != null && dog.gameObject != null)
                     UnityEngine.Object.Destroy(dog.gameObject);
             }
             // Removed even when the dog was already destroyed, so stale keys do not stay in the
@@ -431,7 +431,7 @@ namespace K9_Patrol.Source.Networking
         {
             foreach (var kv in _clientDogs)
             {
-                if (kv.Value != (UnityEngine.Object)null && kv.Value.gameObject != (UnityEngine.Object)null)
+                if (kv.Value != null && kv.Value.gameObject != null)
                     UnityEngine.Object.Destroy(kv.Value.gameObject);
             }
             _clientDogs.Clear();
@@ -557,7 +557,7 @@ namespace K9_Patrol.Source.Networking
             {
                 PoliceOfficer officer = FindOfficer(kv.Key, kv.Value.OfficerGuid);
                 // A missing Health component counts as gone, the same as a dead officer.
-                if (officer == (UnityEngine.Object)null || officer.Health == (UnityEngine.Object)null || officer.Health.IsDead)
+                if (officer == null || officer.Health == null || officer.Health.IsDead)
                     (gone ?? (gone = new List<int>())).Add(kv.Key);
             }
             if (gone == null) return;
@@ -576,13 +576,13 @@ namespace K9_Patrol.Source.Networking
         /// <summary>The host's ObjectId for a unit, or 0 when FishNet has not settled it yet.</summary>
         internal static int OfficerId(PoliceOfficer officer)
         {
-            if (officer == (UnityEngine.Object)null) return 0;
+            if (officer == null) return 0;
             try
             {
                 NetworkObject nob = officer.NetworkObject;
                 // Zero doubles as "no id"; any exception from reading NetworkObject also yields 0,
                 // so callers treat it as not yet ready.
-                return nob != (UnityEngine.Object)null ? nob.ObjectId : 0;
+                return nob != null ? nob.ObjectId : 0;
             }
             catch
             {
@@ -592,7 +592,7 @@ namespace K9_Patrol.Source.Networking
 
         internal static string OfficerGuid(PoliceOfficer officer)
         {
-            if (officer == (UnityEngine.Object)null) return string.Empty;
+            if (officer == null) return string.Empty;
             // An empty string means "no GUID", and FindOfficer and FindLocalDog skip the GUID
             // match when it is empty.
             try { return officer.GUID.ToString(); }
@@ -605,7 +605,7 @@ namespace K9_Patrol.Source.Networking
             {
                 foreach (PoliceOfficer o in PoliceOfficer.Officers)
                 {
-                    if (o == (UnityEngine.Object)null) continue;
+                    if (o == null) continue;
                     // objectId 0 never matches, so officers that are not ready are found only
                     // through the GUID pass.
                     if (OfficerId(o) == objectId && objectId != 0) return o;
@@ -614,7 +614,7 @@ namespace K9_Patrol.Source.Networking
                 {
                     foreach (PoliceOfficer o in PoliceOfficer.Officers)
                     {
-                        if (o == (UnityEngine.Object)null) continue;
+                        if (o == null) continue;
                         if (OfficerGuid(o) == guid)
                         {
                             // Warn once per distinct guid.
@@ -649,7 +649,7 @@ namespace K9_Patrol.Source.Networking
             => HasCenterMarker(p) ? p.CenterPointTransform.position : p.transform.position;
 
         internal static bool HasCenterMarker(Player p)
-            => p != (UnityEngine.Object)null && p.CenterPointTransform != (UnityEngine.Object)null;
+            => p != null && p.CenterPointTransform != null;
 
         /// <summary>Resolve a player by steam-id code.</summary>
         private static Player FindPlayer(string playerCode)
@@ -660,7 +660,7 @@ namespace K9_Patrol.Source.Networking
                 // Linear scan of the cache; the first player whose code matches wins.
                 foreach (Player p in K9Manager.PlayerCache)
                 {
-                    if (p != (UnityEngine.Object)null && K9ContrabandRegistry.PlayerCodeOf(p) == playerCode) return p;
+                    if (p != null && K9ContrabandRegistry.PlayerCodeOf(p) == playerCode) return p;
                 }
             }
             catch
@@ -677,7 +677,7 @@ namespace K9_Patrol.Source.Networking
         /// </summary>
         internal static void BroadcastDogYelp(PoliceOfficer officer)
         {
-            if (officer == (UnityEngine.Object)null) return;
+            if (officer == null) return;
             int id = OfficerId(officer);
             string guid = OfficerGuid(officer);
 
@@ -698,7 +698,7 @@ namespace K9_Patrol.Source.Networking
             if (kind != EVENT_YELP) return;
 
             K9NPC dog = FindLocalDog(officerId, officerGuid);
-            if (dog == (UnityEngine.Object)null)
+            if (dog == null)
             {
                 Logger.Debug(string.Format(
                     "K9 yelp for officer {0} arrived but no dog here follows that officer.", officerId));
@@ -720,13 +720,13 @@ namespace K9_Patrol.Source.Networking
                 // so the host's own dogs can also play a peer's yelp.
                 foreach (K9NPC dog in K9NPC.Live)
                 {
-                    if (dog == (UnityEngine.Object)null || dog._officer == (UnityEngine.Object)null) continue;
+                    if (dog == null || dog._officer == null) continue;
                     if (officerId != 0 && OfficerId(dog._officer) == officerId) return dog;
                 }
                 if (string.IsNullOrEmpty(officerGuid)) return null;
                 foreach (K9NPC dog in K9NPC.Live)
                 {
-                    if (dog == (UnityEngine.Object)null || dog._officer == (UnityEngine.Object)null) continue;
+                    if (dog == null || dog._officer == null) continue;
                     if (OfficerGuid(dog._officer) == officerGuid) return dog;
                 }
             }
