@@ -225,8 +225,8 @@ namespace K9_Patrol.Source.Controllers
             try
             {
                 if (dogRoot == null || Core.bundle == null) return;
-                Texture2D albedo = K9Assets.LoadTexture("Assets/Bublisher/3D Stylized Animated Dogs Kit/Textures/3D Stylized Animated Dogs Kit - BaseColor_Custom.png");
-                Texture2D normal = K9Assets.LoadTexture("Assets/Bublisher/3D Stylized Animated Dogs Kit/Textures/3D Stylized Animated Dogs Kit - Normal.png");
+                Texture2D albedo = K9Assets.LoadTexture(K9Assets.AlbedoTexture);
+                Texture2D normal = K9Assets.LoadTexture(K9Assets.NormalTexture);
                 Material mat = MakeMaterial(albedo, normal);
                 if (mat == null) return;
                 dogRoot.transform.localScale = Vector3.one * 1.3f;

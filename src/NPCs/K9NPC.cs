@@ -237,12 +237,12 @@ namespace K9_Patrol.Source.NPCs
 
         public void TriggerBark()
         {
-            Bark("K9_Patrol.Assets.Woof.mp3", false);
+            Bark(K9Audio.BarkResource, false);
         }
 
         public void TriggerAlert()
         {
-            Bark("K9_Patrol.Assets.TheyHaveDrugs.mp3", true);
+            Bark(K9Audio.AlertResource, true);
         }
 
         private void EnsureAudioSource()
@@ -336,8 +336,8 @@ namespace K9_Patrol.Source.NPCs
             if (now - _lastOwTime < OW_COOLDOWN) return;
 
             EnsureAudioSource();
-            bool played = K9Audio.PlayOn(_audio, "K9_Patrol.Assets.Ow.mp3", 1.0f);
-            if (!played) played = K9Audio.PlayAt("K9_Patrol.Assets.Ow.mp3", transform.position, 1.0f);
+            bool played = K9Audio.PlayOn(_audio, K9Audio.OwResource, 1.0f);
+            if (!played) played = K9Audio.PlayAt(K9Audio.OwResource, transform.position, 1.0f);
             if (played) _lastOwTime = now;
 
             if (K9Config.DebugLogging.Value)

@@ -21,7 +21,7 @@ namespace K9_Patrol.Source.Networking
         private static float _nextHeartbeat;
         private static uint  _seq;
         private static bool  _lastCarrying;
-        private static byte  _lastMinStealth = 255;
+        private static byte  _lastMinStealth = K9ContrabandRegistry.NO_STEALTH;
         private static float _lastScent;
         private static bool  _everPublished;
 
@@ -37,7 +37,7 @@ namespace K9_Patrol.Source.Networking
             _nextHeartbeat = 0f;
             _seq           = 0;
             _lastCarrying  = false;
-            _lastMinStealth = 255;
+            _lastMinStealth = K9ContrabandRegistry.NO_STEALTH;
             _lastScent     = 0f;
             _everPublished = false;
         }

@@ -33,7 +33,7 @@ namespace K9_Patrol.Source.Networking
         public override byte[] Serialize()
         {
             var sb = new StringBuilder();
-            sb.Append(2.ToString(K9Proto.Inv));
+            sb.Append(K9Proto.Version.ToString(K9Proto.Inv));
             foreach (var e in Entries)
             {
                 sb.Append('|')
@@ -57,8 +57,8 @@ namespace K9_Patrol.Source.Networking
                 string[] seg = Encoding.UTF8.GetString(data).Split('|');
                 if (seg.Length < 1) return;
                 int v;
-                // Only version 2 is read; any other version is rejected rather than parsed.
-                if (!K9Proto.TryVersion(seg[0], out v) || v != 2) return;
+                // Only K9Proto.Version is read; any other version is rejected rather than parsed.
+                if (!K9Proto.TryVersion(seg[0], out v) || v != K9Proto.Version) return;
 
                 var list = new List<Entry>(seg.Length - 1);
                 for (int i = 1; i < seg.Length; i++)

@@ -182,7 +182,7 @@ namespace K9_Patrol.Source.Networking
                     HandleContraband(SteamNetworkLib.Utilities.MessageSerializer.CreateMessage<K9ContrabandMessage>(payload), sender);
                 else if (type == K9UnitMessage.TypeName)
                     HandleUnit(SteamNetworkLib.Utilities.MessageSerializer.CreateMessage<K9UnitMessage>(payload), sender);
-                else if (type == "k9p.snapshot")
+                else if (type == K9SnapshotMessage.TypeName)
                     HandleSnapshot(SteamNetworkLib.Utilities.MessageSerializer.CreateMessage<K9SnapshotMessage>(payload), sender);
                 else if (type == K9EventMessage.TypeName)
                     HandleEvent(SteamNetworkLib.Utilities.MessageSerializer.CreateMessage<K9EventMessage>(payload), sender);
@@ -395,8 +395,8 @@ namespace K9_Patrol.Source.Networking
             if (_client == null || !_client.IsInLobby) return;
             // The beacon is "<mod version>/<protocol>", for example "1.1.1/2". Any non-empty value
             // counts as having the mod.
-            _client.SetMyData(KEY_MOD, $"{"1.1.1"}/{K9Proto.Version}");
-            Logger.Debug($"K9 mod beacon published: {"1.1.1"}/{K9Proto.Version}");
+            _client.SetMyData(KEY_MOD, $"{BuildVersion.Value}/{K9Proto.Version}");
+            Logger.Debug($"K9 mod beacon published: {BuildVersion.Value}/{K9Proto.Version}");
         }
 
         public List<string> GetMembersWithoutMod()
@@ -582,11 +582,11 @@ namespace K9_Patrol.Source.Networking
         {
             try
             {
-                if (msg == null || !msg.Accepted) { WarnProtoOnce(sender, "k9p.snapshot"); return; }
+                if (msg == null || !msg.Accepted) { WarnProtoOnce(sender, K9SnapshotMessage.TypeName); return; }
                 if (K9Net.IsServer()) return;
                 // Same host-only rule as HandleUnit. A snapshot replaces the client's whole
                 // picture, so it must come from the host.
-                if (!IsFromHost(sender)) { WarnImpostorOnce(sender, "k9p.snapshot"); return; }
+                if (!IsFromHost(sender)) { WarnImpostorOnce(sender, K9SnapshotMessage.TypeName); return; }
 
                 var list = new System.Collections.Generic.List<K9SnapshotEntry>(msg.Entries.Count);
                 foreach (var e in msg.Entries)

@@ -83,9 +83,9 @@ namespace K9_Patrol.Source.Utils
         /// </summary>
         private static bool TryLoadFromBundle(string resourceName)
         {
-            string assetPath = resourceName == BarkResource ? "Assets/ModContent/K9/Audio/Woof.mp3"
-                              : resourceName == AlertResource ? "Assets/ModContent/K9/Audio/TheyHaveDrugs.mp3"
-                              : resourceName == OwResource ? "Assets/ModContent/K9/Audio/ow.mp3" : null;
+            string assetPath = resourceName == BarkResource ? K9Assets.BarkClip
+                              : resourceName == AlertResource ? K9Assets.AlertClip
+                              : resourceName == OwResource ? K9Assets.OwClip : null;
             if (assetPath == null) return false;
             AudioClip clip = K9Assets.LoadAudio(assetPath);
             if (clip == null) return false;
