@@ -182,7 +182,7 @@ namespace K9_Patrol.Source.Controllers
                         // seen false. If it is never seen true, the target is released after
                         // SEARCH_ACTIVATION_TIMEOUT, so a request the game ignored cannot hold the
                         // unit.
-                        if (_currentSearchTargetIsActive)
+                        if (IsBodySearchActive)
                             _searchObservedActive = true;
                         else if (_searchObservedActive)
                             HandleSearchComplete();
@@ -203,7 +203,7 @@ namespace K9_Patrol.Source.Controllers
             }
         }
 
-        private bool _currentSearchTargetIsActive
+        private bool IsBodySearchActive
             => Officer != null && Officer.BodySearchBehaviour != null && Officer.BodySearchBehaviour.Active;
 
         internal void FinalizeSetup()
@@ -572,7 +572,7 @@ namespace K9_Patrol.Source.Controllers
             if (arrivalDist <= BodySearchStartDistance)
             {
                 int pursuitId = _pursuitTarget.GetInstanceID();
-                if (!_lastSearchAt.TryGetValue(pursuitId, out var last2) || Time.time - last2 >= K9Config.SearchCooldown.Value)
+                if (!_lastSearchAt.TryGetValue(pursuitId, out var lastSearch) || Time.time - lastSearch >= K9Config.SearchCooldown.Value)
                 {
                     // Do not start a new search while one is running. Requests are spaced at least
                     // MIN_SEARCH_BEGIN_INTERVAL apart.

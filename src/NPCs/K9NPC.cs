@@ -145,9 +145,9 @@ namespace K9_Patrol.Source.NPCs
         /// Must run before the first Update that does anything: Update returns early while the
         /// officer or the agent is null. Calling it twice does not add the dog to Live twice.
         /// </summary>
-        public void Initialize(PoliceOfficer officerGO, NavMeshAgent agent, Animator animator)
+        public void Initialize(PoliceOfficer officer, NavMeshAgent agent, Animator animator)
         {
-            _officer = officerGO;
+            _officer = officer;
             _agent = agent;
             _anim = animator;
 

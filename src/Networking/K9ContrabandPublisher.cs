@@ -145,15 +145,15 @@ namespace K9_Patrol.Source.Networking
                 // A bare illegal item has no packaging, so it forces minimum stealth to 0.
                 totals.MinStealth = 0;
 
-                float smell2 = K9ScentTable.SmellOf(def.ID, isProduct: false);
+                float smell = K9ScentTable.SmellOf(def.ID, isProduct: false);
                 // Non-product items skip the packaging multiplier and bulk; only quantity and
                 // container weight apply.
-                float total  = smell2 * qty * weight;
+                float total  = smell * qty * weight;
                 totals.Scent += total;
 
                 log?.Append(SlotLinePrefix).Append(
                     $"{where} {index}: {def.ID} x{qty} (illegal, unpackaged) " +
-                    $"smell {smell2:0.###}{how} -> {total:0.###}");
+                    $"smell {smell:0.###}{how} -> {total:0.###}");
             }
             // Legal goods fall through: they leave the totals unchanged.
         }

@@ -758,12 +758,12 @@ namespace K9_Patrol.Source.Networking
 
                 // The op is accepted as any byte, not only values defined in Op.
                 byte op; if (!byte.TryParse(f[1], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out op)) return;
-                int slot; if (!int.TryParse(f[2], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out slot)) return;
+                int officerId; if (!int.TryParse(f[2], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out officerId)) return;
                 byte state; if (!byte.TryParse(f[4], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out state)) return;
 
                 // Fields are assigned only after every parse has passed, so a partial failure
                 // never leaves a half-filled message marked accepted.
-                OpCode = op; OfficerId = slot; OfficerGuid = f[3];
+                OpCode = op; OfficerId = officerId; OfficerGuid = f[3];
                 State = state; TargetPlayerCode = f[5]; Accepted = true;
             }
             catch { }
@@ -804,8 +804,8 @@ namespace K9_Patrol.Source.Networking
                 int ver; if (!K9Proto.TryVersion(f[0], out ver) || ver != K9Proto.Version) return;
                 // Kind is any byte; only Yelp = 1 is named.
                 byte kind; if (!byte.TryParse(f[1], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out kind)) return;
-                int slot;  if (!int.TryParse(f[2], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out slot)) return;
-                KindCode = kind; OfficerId = slot; OfficerGuid = f[3]; Accepted = true;
+                int officerId; if (!int.TryParse(f[2], System.Globalization.NumberStyles.Integer, K9Proto.Inv, out officerId)) return;
+                KindCode = kind; OfficerId = officerId; OfficerGuid = f[3]; Accepted = true;
             }
             catch { }
         }
