@@ -84,7 +84,7 @@ namespace K9_Patrol.Source
                 K9_Patrol.Source.Networking.K9NetSync.ClientClearAll();
                 K9_Patrol.Source.Networking.K9ContrabandRegistry.Clear();
                 K9_Patrol.Source.Networking.K9ContrabandPublisher.Reset();
-                K9_Patrol.Source.Utils.K9ScentTable.Rearm();
+                K9ScentTable.Rearm();
             }
             catch (System.Exception ex) { Logger.Debug($"K9 scene reset: {ex.Message}"); }
 

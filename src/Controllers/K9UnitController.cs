@@ -188,7 +188,7 @@ namespace K9_Patrol.Source.Controllers
                             HandleSearchComplete();
                         else if (Time.time - _searchBeganAt > SEARCH_ACTIVATION_TIMEOUT)
                         {
-                            Logger.Debug($"Body search never became active; releasing target.");
+                            Logger.Debug("Body search never became active; releasing target.");
                             HandleSearchComplete();
                         }
                     }
@@ -216,7 +216,7 @@ namespace K9_Patrol.Source.Controllers
 
         private void CreateDogFromPrefab()
         {
-            K9DogNPC = K9_Patrol.Source.NPCs.K9DogFactory.Build(Officer, $"K9_Dog_{Officer.GetInstanceID()}");
+            K9DogNPC = K9DogFactory.Build(Officer, $"K9_Dog_{Officer.GetInstanceID()}");
             Dog = K9DogNPC != null ? K9DogNPC.gameObject : null;
         }
 

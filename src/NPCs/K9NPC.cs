@@ -668,7 +668,6 @@ namespace K9_Patrol.Source.NPCs
             if (_isWalkingParamExists) _anim.SetBool(IsWalkingHash, walking);
 
             bool tracking = _pursuitTarget != null;
-            bool closeIn;
             if (!tracking)
             {
                 _closedIn = false;
@@ -679,9 +678,8 @@ namespace K9_Patrol.Source.NPCs
                 float r = _closedIn ? ALERT_EXIT_DISTANCE : ALERT_ENTER_DISTANCE;
                 _closedIn = dsq <= r * r;
             }
-            closeIn = _closedIn;
-            if (_isTrackingParamExists) _anim.SetBool(IsTrackingHash, tracking && !closeIn);
-            if (_alertParamExists) _anim.SetBool(AlertHash, closeIn);
+            if (_isTrackingParamExists) _anim.SetBool(IsTrackingHash, tracking && !_closedIn);
+            if (_alertParamExists) _anim.SetBool(AlertHash, _closedIn);
 
             if (_overlayLayer >= 0)
             {

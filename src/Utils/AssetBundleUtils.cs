@@ -19,7 +19,7 @@ namespace K9_Patrol.Source.Utils
             try
             {
                 // We store embedded resources as: <RootNamespace>.Assets.<FileName>.bundle
-                // Example: K9Unit.Assets.k9model.bundle
+                // Example: K9_Patrol.Assets.k9model.bundle
                 var names = melonAssembly.Assembly.GetManifestResourceNames();
 
                 // Normalize expectation: ".Assets." + filename
@@ -46,9 +46,7 @@ namespace K9_Patrol.Source.Utils
                 }
 
                 // The stream is passed to Unity rather than disposed here.
-                var bundle = AssetBundle.LoadFromStream(stream);
-
-                return bundle;
+                return AssetBundle.LoadFromStream(stream);
             }
             catch (Exception e)
             {

@@ -129,7 +129,7 @@ namespace K9_Patrol.Source.Utils
 
         /// <summary>
         /// Fire-and-forget 3D playback at a world point via Unity's one-shot helper (no dedicated source).
-        /// Prefer <see cref="PlayOn"/> for the per-entity bark-head voice.
+        /// Prefer <see cref="PlayOn"/> for a dog's own voice.
         /// </summary>
         internal static bool PlayAt(string resourceName, Vector3 position, float volume = 1f)
         {

@@ -39,7 +39,7 @@ namespace K9_Patrol.Source.Utils
         }
 
         /// <summary>
-        /// True when this session should run the herding/extraction sim — i.e. it's the host,
+        /// True when this session should run the dogs' detection and pursuit — i.e. it's the host,
         /// or no NetworkManager could be found. Also true if the check throws.
         /// </summary>
         internal static bool IsServer()
